@@ -1,0 +1,29 @@
+using WeltaNor.Device;
+using WeltaNor.ProfileManager;
+namespace WeltaNor.Property {
+    /// <summary>
+    /// Property for controlling NAP1 inversion
+    /// </summary>
+    public class InvertUartLogic : Property {
+        internal InvertUartLogic() : base(Pin.nap1) {
+            byte[] alt;
+
+            // Holding _ppu._sync keeps this device read from interleaving with other access to
+            // _ppu.
+            lock (_ppu._sync) {
+                alt = _ppu.ReadAll();
+
+                // Bit 0x02 of byte 0x08 reflects the current NAP1 inversion state.
+                Enabled = ((alt[0x08] & 0x02) != 0);
+            }
+        }
+
+        internal override void Modify(Profile profile, bool enable) {
+            if (enable) {
+                profile.GpioAltMask |= 0x0002; // ALT_NAP1
+            } else {
+                profile.GpioAltMask &= 0xFD; // ALT_NAP1
+            }
+        }
+    }
+}
