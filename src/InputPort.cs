@@ -1,4 +1,3 @@
-using Device = Microsoft.SPOT.Hardware;
 
 namespace WeltaNor
 {

@@ -4,7 +4,7 @@ using System.Text;
 using System.IO;
 using System.IO.Ports;
 using System.Windows.Forms;
-using PPHID;
+using static WeltaNor.PPHID;
 
 namespace WeltaNor
 {

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
-using WeltaNor.Port;
+using static WeltaNor.Port;
 
 namespace WeltaNor.Controls
 {

@@ -1,5 +1,5 @@
-using WeltaNor.Device;
-using WeltaNor.ProfileManager;
+using static WeltaNor.Device;
+using static WeltaNor.ProfileManager;
 namespace WeltaNor.Property {
     /// <summary>
     /// Property for controlling NAP1 inversion

@@ -1,6 +1,6 @@
 using System;
-using WeltaNor.ProfileManager;
-using WeltaNor.Device;
+using static WeltaNor.ProfileManager;
+using static WeltaNor.Device;
 
 namespace WeltaNor.Toolkit
 {

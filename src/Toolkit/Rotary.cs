@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using Device = Microsoft.SPOT.Hardware;
 
 namespace WeltaNor.Toolkit
 {
