@@ -561,7 +561,7 @@ namespace WeltaNor
                 // prompt user for a destination file
                 var dlg = new SaveFileDialog
                 {
-                    FileName = Name + ".ppp",
+                    FileName = path ?? Name + ".ppp",
                     Title = string.Format("Export {0}", Name),
                     DefaultExt = "*.ppp",
                     OverwritePrompt = true,

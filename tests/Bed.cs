@@ -25,6 +25,15 @@ namespace WeltaNor.Tests
         public static Board Board { get { return Bench.Board; } }
 
         /// <summary>
+        /// Drives the board's input pins and gives the sampler the time to see them.
+        /// </summary>
+        public static void Drive(byte levels)
+        {
+            Board.Drive(levels);
+            Thread.Sleep(20);
+        }
+
+        /// <summary>
         /// Device.Current, started again when a test disposed it; a blank board's re-configure box is
         /// closed here.
         /// </summary>
@@ -41,28 +50,37 @@ namespace WeltaNor.Tests
         }
 
         /// <summary>
-        /// Runs action while a watcher answers each message box with the next of buttons; returns
-        /// the texts of the boxes.
+        /// Runs action while a watcher answers each modal box in turn: a message box with the
+        /// button of that text, a file dialog with that file. Returns the texts of the boxes.
         /// </summary>
-        public static List<string> Boxes(Action action, params string[] buttons)
+        public static List<string> Boxes(Action action, params string[] answers)
         {
             var seen = new List<string>();
             var done = false;
             var watcher = new Thread(() =>
             {
-                var handled = new HashSet<Form>();
+                var handled = new Dictionary<Form, string>();
                 while (!Volatile.Read(ref done))
                 {
+                    Thread.Sleep(100);
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
                     {
-                        if (handled.Contains(f) || !f.GetType().Name.StartsWith("MessageBox") || !f.IsHandleCreated) continue;
-                        handled.Add(f);
-                        var text = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
-                        var button = buttons[Math.Min(seen.Count, buttons.Length - 1)];
-                        lock (seen) seen.Add((string)text);
-                        f.BeginInvoke((MethodInvoker)(() => Click(f, button)));
+                        var type = f.GetType().Name;
+                        if (!f.Visible || !f.IsHandleCreated || (type != "MessageBoxForm" && type != "DialogForm")) continue;
+                        // A box still open after an answer is answered again.
+                        string answer;
+                        if (!handled.TryGetValue(f, out answer))
+                        {
+                            handled[f] = answer = answers[Math.Min(seen.Count, answers.Length - 1)];
+                            lock (seen) seen.Add(type == "DialogForm" ? f.Text : Field<string>(f, "msgbox_text"));
+                        }
+                        f.BeginInvoke((MethodInvoker)(() =>
+                        {
+                            if (type == "MessageBoxForm") { Click(f, answer); return; }
+                            f.Controls.OfType<ComboBox>().Last(c => c.GetType() == typeof(ComboBox)).Text = answer;
+                            Click(f, f.Text.EndsWith("Import") ? "Open" : "Save");
+                        }));
                     }
-                    Thread.Sleep(20);
                 }
             });
             watcher.Start();
@@ -71,11 +89,20 @@ namespace WeltaNor.Tests
             return seen;
         }
 
+        /// <summary>
+        /// A path in a new empty folder: a file dialog showing a folder with pictures in it can
+        /// hang under Mono.
+        /// </summary>
+        public static string NewFile(string name)
+        {
+            return Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "weltanor-tests", Path.GetRandomFileName())).FullName, name);
+        }
+
         static void Click(Control parent, string text)
         {
             foreach (Control c in parent.Controls)
             {
-                if (c is ButtonBase && c.Text.Replace("&", "") == text) ((Button)c).PerformClick();
+                if (c is Button && c.Text.Replace("&", "") == text) ((Button)c).PerformClick();
                 else Click(c, text);
             }
         }
@@ -94,6 +121,30 @@ namespace WeltaNor.Tests
             }
         }
 
+        /// <summary>
+        /// Runs body on a Dashboard opened on Device.Current, and closes it after.
+        /// </summary>
+        public static void Dashboard(Action<Controls.Dashboard> body)
+        {
+            Device.ToString();
+            var form = new Controls.Dashboard();
+            try
+            {
+                form.Show();
+                Until(() => Status(form) == "Connected - " + Device.Current.Name);
+                body(form);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        public static string Status(Form form)
+        {
+            return Field<StatusStrip>(form, "statusStrip1").Items[0].Text;
+        }
+
         public static ToolStripMenuItem Menu(Form form, params string[] path)
         {
             ToolStripItemCollection items = form.MainMenuStrip.Items;
@@ -108,7 +159,7 @@ namespace WeltaNor.Tests
 
         public static T Field<T>(object o, string name)
         {
-            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
         }
     }
 }

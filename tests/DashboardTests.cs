@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using WeltaNor.Controls;
 using Xunit;
@@ -24,22 +28,174 @@ namespace WeltaNor.Tests
         public void StartShowsProfileAndSampleRateAndFollowsTheConnection()
         {
             Bed.Device.ProfileManager.Profiles.Current = Bed.Device.ProfileManager.Profiles[0];
-            using (var form = new Dashboard())
+            var form = new Dashboard();
+            form.Show();
+            var speed = Bed.Field<ToolStripStatusLabel>(form, "toolStripSpeed");
+            Bed.Until(() => speed.Text == "Samplerate: 500 Hz");
+            Assert.Equal("WeltaNor Dashboard - Profile #1", form.Text);
+            Assert.Equal("Connected - Profile #1", Bed.Status(form));
+
+            Bed.Board.Unplug();
+            Bed.Until(() => Bed.Status(form) == "NOT Connected");
+            Bed.Board.Plug();
+            Bed.Until(() => Bed.Status(form) == "Connected - Profile #1");
+
+            Bed.Menu(form, "File", "Exit").PerformClick();
+            Assert.True(form.IsDisposed);
+        }
+
+        [Fact]
+        public void DisplayButtonTogglesAnOutputPinShownByButtonAndAnalyzer()
+        {
+            Bed.Dashboard(form =>
             {
-                form.Show();
-                var status = form.MainMenuStrip.Parent.Controls.Find("statusStrip1", false)[0] as StatusStrip;
-                Bed.Until(() => status.Items[2].Text == "Samplerate: 500 Hz");
-                Assert.Equal("WeltaNor Dashboard - Profile #1", form.Text);
-                Assert.Equal("Connected - Profile #1", status.Items[0].Text);
+                var tabs = Bed.Field<TabControl>(form, "tabControl1");
+                tabs.SelectedIndex = 2;
+                Bed.Until(() => Bed.Field<object>(form.Controls.Find("analyzer1", true)[0], "_soi") != null);
+                tabs.SelectedIndex = 0;
+                Device.Current.Configure(0x7e, 0x04);
+                var display = Bed.Field<DisplayControl>(form, "UART_DisplayControl");
+                var led0 = Bed.Field<Button>(display, "bLed0");
+                Bed.Until(() => led0.Text == "O");
+                Assert.Equal("Tx", Bed.Field<Button>(display, "bLed7").Text);
+                Assert.Equal("I", Bed.Field<Button>(display, "bLed1").Text);
 
-                Bed.Board.Unplug();
-                Bed.Until(() => status.Items[0].Text == "NOT Connected");
-                Bed.Board.Plug();
-                Bed.Until(() => status.Items[0].Text == "Connected - Profile #1");
+                led0.PerformClick();
+                Assert.Equal(1, Bed.Board.Levels & 1);
+                Bed.Until(() => led0.BackColor == Color.Red);
+                var analyzer = Bed.Field<Analyzer>(form, "analyzer1");
+                Bed.Until(() => (Bed.Field<byte>(Bed.Field<object>(analyzer, "_soi"), "mask") & 1) == 1);
 
-                Bed.Menu(form, "File", "Exit").PerformClick();
-                Bed.Until(() => form.IsDisposed || !form.Visible);
-            }
+                led0.PerformClick();
+                Assert.Equal(0, Bed.Board.Levels & 1);
+                Bed.Until(() => led0.BackColor == Color.PeachPuff);
+            });
+        }
+
+        [Fact]
+        public void ProfilesTabAppliesSavesRestoresAndRefusesBadInput()
+        {
+            Bed.Dashboard(form =>
+            {
+                Bed.Field<TabControl>(form, "tabControl1").SelectedIndex = 1;
+                var config = Bed.Field<ConfigControl>(form, "UART_ConfigControl");
+                Bed.Until(() => Bed.Field<ComboBox>(config, "cbxProfile").Items.Count == 8);
+                var name = Bed.Field<TextBox>(config, "txtProfileName");
+                var baud = Bed.Field<ComboBox>(config, "cbxBaudrate");
+                Bed.Field<ComboBox>(config, "cbxProfile").SelectedIndex = 2;
+                name.Text = "Bench";
+                Bed.Field<ComboBox>(config, "cbxGp0").SelectedIndex = 0;
+                Bed.Field<CheckBox>(config, "gpdef0").Checked = true;
+                Bed.Field<ComboBox>(config, "cbxGp7").SelectedIndex = 2;
+                Bed.Field<RadioButton>(config, "rdoLedsToggle").Checked = true;
+                Bed.Field<CheckBox>(config, "chkEnableHwFlow").Checked = true;
+                Bed.Field<CheckBox>(config, "chkInvertLogic").Checked = true;
+                baud.Text = "115200";
+                Bed.Field<Button>(config, "btnSaveProfiles").PerformClick();
+
+                Assert.Equal("Bench", Device.Current.Name);
+                Assert.Equal(0x7e, Bed.Board.Directions);
+                Assert.Equal(0x43, Bed.Board.Options);
+                Assert.Equal(1, Bed.Board.Levels & 1);
+                Bed.Until(() => form.Text == "WeltaNor Dashboard - Bench");
+
+                name.Text = " ";
+                Assert.Equal(new[] { "A profile name must be supplied" }, Bed.Boxes(() => Bed.Field<Button>(config, "btnAddApply").PerformClick(), "OK"));
+                name.Text = "Bench";
+                baud.Text = "923077";
+                Assert.Equal(new[] { "Baudrate should be an integer number between 300 and 923 076" }, Bed.Boxes(() => Bed.Field<Button>(config, "btnAddApply").PerformClick(), "OK"));
+            });
+
+            // A new Device reads the saved profiles from the EEPROM, not from the registry cache.
+            Bed.Device.Dispose();
+            Util.WinReg.Current[Bed.Board.Path.Aggregate("", (h, c) => h + ((int)c).ToString("x2"))] = new byte[16];
+            var d = Bed.Device;
+            Assert.Equal("Bench", d.Name);
+            Assert.Equal(115384, d.Baudrate);
+            Assert.Equal(0x43, d.ProfileManager.Profiles.Current.GpioOptMask);
+
+            Bed.Dashboard(form =>
+            {
+                Bed.Field<TabControl>(form, "tabControl1").SelectedIndex = 1;
+                var config = Bed.Field<ConfigControl>(form, "UART_ConfigControl");
+                Bed.Until(() => Bed.Field<ComboBox>(config, "cbxProfile").Items.Count == 8);
+                Assert.Equal(new[] { "This will reset all profiles.\n\nProceed?" }, Bed.Boxes(() => Bed.Field<Button>(config, "btnRestoreDefaults").PerformClick(), "OK"));
+                Assert.Equal("Profile #1", Device.Current.Name);
+                Assert.Equal(0xff, Bed.Board.Directions);
+                Bed.Until(() => Bed.Field<TextBox>(config, "txtProfileName").Text == "Profile #1");
+            });
+            // The Profiles tab stays subscribed to its device after its form closes.
+            Device.Current.Dispose();
+        }
+
+        [Fact]
+        public void ExportAndImportProfilesThroughTheirDialogs()
+        {
+            var file = Bed.NewFile("all.ppp");
+            Bed.Dashboard(form =>
+            {
+                var profiles = Device.Current.ProfileManager.Profiles;
+                profiles[4].Name = "Exported";
+                Assert.Equal(new[] { "WeltaNor Dashboard - Profile #1 - Export" }, Bed.Boxes(() => Bed.Menu(form, "File", "Export profiles...").PerformClick(), file));
+                Assert.Equal(224, new FileInfo(file).Length);
+
+                profiles[4].Name = "Changed";
+                var boxes = Bed.Boxes(() => Bed.Menu(form, "File", "Import profiles...").PerformClick(), file, "Yes");
+                Assert.Equal(new[] { "WeltaNor Dashboard - Profile #1 - Import", "This will replace existing profiles on the device.\n\nProceed with import?" }, boxes);
+                Assert.Equal("Exported", Device.Current.ProfileManager.Profiles[4].Name);
+            });
+        }
+
+        [Fact]
+        public void LedTestsDriveThePinsThenRestoreTheProfile()
+        {
+            Bed.Dashboard(form =>
+            {
+                var dir = Bed.Board.Directions;
+                var seen = new HashSet<byte>();
+                Bed.Board.OnOutputsChanged += levels => { lock (seen) seen.Add(levels); };
+                Bed.Menu(form, "Tools", "Test", "Test LEDs", "All ON").PerformClick();
+                Assert.Equal(0, Bed.Board.Directions);
+                Assert.Equal(0xff, Bed.Board.Levels);
+                Bed.Until(() => Bed.Status(form) == "Test completed", 8000);
+                Assert.Equal(dir, Bed.Board.Directions);
+
+                Bed.Menu(form, "Tools", "Test", "Test LEDs", "Cycle").PerformClick();
+                Bed.Until(() => Bed.Status(form) == "Done cycling LEDs", 40000);
+                Assert.Equal(dir, Bed.Board.Directions);
+                lock (seen) Assert.Subset(seen, new HashSet<byte> { 1, 2, 4, 8, 16, 32, 64, 128, 85, 170 });
+            });
+        }
+
+        [Fact]
+        public void InputsBeeperAndAbout()
+        {
+            Bed.Dashboard(form =>
+            {
+                Device.Current.Configure(0);
+                var boxes = Bed.Boxes(() =>
+                {
+                    Bed.Menu(form, "Tools", "Test", "Inputs").PerformClick();
+                }, "OK");
+                Assert.Equal(new[] { "Probe GPIOs 0 - 7 with a wire connected to Vcc.\n\nClick Ok when done..." }, boxes);
+                Assert.Equal(0, Bed.Board.Directions);
+
+                var beeper = Bed.Menu(form, "Tools", "Audio", "Enable Beeper");
+                beeper.PerformClick();
+                Assert.True(beeper.Checked && Device.Current.BeepEnabled);
+                beeper.PerformClick();
+                Assert.False(Device.Current.BeepEnabled);
+
+                Form about = null;
+                Bed.Menu(form, "Help", "About").Owner.BeginInvoke((MethodInvoker)(() =>
+                {
+                    about = Application.OpenForms.OfType<Configs.AboutForm>().Single();
+                    Assert.Contains("WeltaNor", about.Controls[0].Text);
+                    ((Button)about.AcceptButton).PerformClick();
+                }));
+                Bed.Menu(form, "Help", "About").PerformClick();
+                Assert.True(about.IsDisposed);
+            });
         }
     }
 }

@@ -158,7 +158,11 @@ namespace WeltaNor.Controls
       var led = onoff ? led1 : led0;
       lock (_gpx)
         lock (led)
+        {
           _gpx.DrawImage(led, 0, 0);
+          // Mono's Graphics holds drawing back until it is flushed.
+          _gpx.Flush();
+        }
     }
 
     void _ppu_OnGpioChanged(object sender, Device.GpioChangedEventArgs e)
