@@ -162,6 +162,54 @@ namespace WeltaNor.Tests
         }
 
         [Fact]
+        public void PropertiesKeepTheirSettingsInTheProfileAndOnTheBoard()
+        {
+            var d = Bed.Device;
+            d.Configure(0xff);
+            d.HwFlowControl.Enabled = true;
+            d.InvertUartLogic.Enabled = true;
+            Assert.Equal(0x03, Bed.Board.Options);
+            d.HwFlowControl.Enabled = false;
+            Assert.Equal(0x02, Bed.Board.Options);
+            d.ProfileManager.StoreOnDevice();
+            d.Dispose();
+            d = Bed.Device;
+            Assert.False(d.HwFlowControl.Enabled);
+            Assert.True(d.InvertUartLogic.Enabled);
+            d.InvertUartLogic.Enabled = false;
+
+            Bed.Dashboard(form =>
+            {
+                Bed.Field<System.Windows.Forms.TabControl>(form, "tabControl1").SelectedIndex = 1;
+                var config = Bed.Field<Controls.ConfigControl>(form, "UART_ConfigControl");
+                var toggle = Bed.Field<System.Windows.Forms.RadioButton>(config, "rdoLedsToggle");
+                var duration = Bed.Field<System.Windows.Forms.ComboBox>(config, "cbxBlinkDuration");
+                var profile = d.ProfileManager.Profiles.Current;
+                d.SSPND.Enabled = true;
+                d.USBCFG.Enabled = true;
+                d.RxLed.Enabled = true;
+                d.TxLed.Enabled = true;
+                Assert.Equal(0xcc, profile.GpioAltMask);
+
+                d.RxLed.Blinking = Property.RxTxLed.BlinkMode.Slow200ms;
+                Assert.Equal(0x20, Bed.Board.Options);
+                Bed.Until(() => duration.SelectedIndex == 1);
+                d.RxLed.Blinking = Property.RxTxLed.BlinkMode.Toggle;
+                Assert.Equal(0xc0, Bed.Board.Options);
+                Bed.Until(() => toggle.Checked);
+                d.RxLed.Blinking = Property.RxTxLed.BlinkMode.Fast100ms;
+                Assert.Equal(0x00, Bed.Board.Options);
+                Bed.Until(() => !toggle.Checked && duration.SelectedIndex == 0);
+                Assert.Equal(0xcc, profile.GpioAltMask);
+
+                foreach (var p in new Property.Property[] { d.SSPND, d.USBCFG, d.RxLed, d.TxLed }) p.Enabled = false;
+                Assert.Equal(0, profile.GpioAltMask);
+            });
+            // The Profiles tab stays subscribed to its device after its form closes.
+            d.Dispose();
+        }
+
+        [Fact]
         public void DerivedTimerRunsAtAFractionOfTheSampleRateOneAtATime()
         {
             var d = Bed.Device;

@@ -20,9 +20,9 @@ namespace WeltaNor.Property {
 
         internal override void Modify(Profile profile, bool enable) {
             if (enable) {
-                profile.GpioAltMask |= 0x0002; // ALT_NAP1
+                profile.GpioOptMask |= 0x0002; // inverted UART logic
             } else {
-                profile.GpioAltMask &= 0xFD; // ALT_NAP1
+                profile.GpioOptMask &= 0xFD; // inverted UART logic
             }
         }
     }

@@ -45,7 +45,7 @@ namespace WeltaNor.Property
     public abstract class RxTxLed : Property
     {
         /// <summary>
-        /// Stored in bits 5–7 of GpioAltMask: 0x00 is fast, 0x20 is slow and 0xc0 is toggle.
+        /// Stored in bits 5–7 of GpioOptMask: 0x00 is fast, 0x20 is slow and 0xc0 is toggle.
         /// </summary>
         public enum BlinkMode
         {
@@ -60,7 +60,7 @@ namespace WeltaNor.Property
         {
             // 0x40, 0x80 and 0xc0 all read as Toggle. 0x60 and 0xe0 match no case, so _blinking
             // keeps its default Fast100ms.
-            switch (_ppu.ProfileManager.Profiles.Current.GpioAltMask & 0xe0)
+            switch (_ppu.ProfileManager.Profiles.Current.GpioOptMask & 0xe0)
             {
                 case 0:
                     _blinking = BlinkMode.Fast100ms;
@@ -85,17 +85,17 @@ namespace WeltaNor.Property
             switch (_blinking)
             {
                 case BlinkMode.Fast100ms:
-                    profile.GpioAltMask &= 0x1f;
+                    profile.GpioOptMask &= 0x1f;
                     break;
 
                 case BlinkMode.Slow200ms:
-                    profile.GpioAltMask &= 0x1f;
-                    profile.GpioAltMask |= 0x20;
+                    profile.GpioOptMask &= 0x1f;
+                    profile.GpioOptMask |= 0x20;
                     break;
 
                 case BlinkMode.Toggle:
-                    profile.GpioAltMask &= 0x1f;
-                    profile.GpioAltMask |= 0xc0;
+                    profile.GpioOptMask &= 0x1f;
+                    profile.GpioOptMask |= 0xc0;
                     break;
             }
         }
@@ -186,8 +186,8 @@ namespace WeltaNor.Property
 
             lock (_ppu._sync)
             {
-                // State comes from bit 0 of byte 8 in the full device read, not from the profile's
-                // GpioAltMask that Modify writes.
+                // State comes from bit 0 of byte 8 in the full device read, the options byte that
+                // Modify writes in the profile's GpioOptMask.
                 bytes = _ppu.ReadAll();
 
                 Enabled = !((bytes[8] & 0x01) == 0);
@@ -198,11 +198,11 @@ namespace WeltaNor.Property
         {
             if (enable)
             {
-                profile.GpioAltMask |= 0x1;
+                profile.GpioOptMask |= 0x1;
             }
             else
             {
-                profile.GpioAltMask &= 0xfe;
+                profile.GpioOptMask &= 0xfe;
             }
         }
     }
