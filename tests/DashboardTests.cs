@@ -84,6 +84,7 @@ namespace WeltaNor.Tests
                 var baud = Bed.Field<ComboBox>(config, "cbxBaudrate");
                 Bed.Field<ComboBox>(config, "cbxProfile").SelectedIndex = 2;
                 name.Text = "Bench";
+                for (int i = 1; i < 7; i++) Bed.Field<ComboBox>(config, "cbxGp" + i).SelectedIndex = 1;
                 Bed.Field<ComboBox>(config, "cbxGp0").SelectedIndex = 0;
                 Bed.Field<CheckBox>(config, "gpdef0").Checked = true;
                 Bed.Field<ComboBox>(config, "cbxGp7").SelectedIndex = 2;
@@ -112,7 +113,8 @@ namespace WeltaNor.Tests
             var d = Bed.Device;
             Assert.Equal("Bench", d.Name);
             Assert.Equal(115384, d.Baudrate);
-            Assert.Equal(0x43, d.ProfileManager.Profiles.Current.GpioOptMask);
+            // The Tx LED reads its toggle bit back as toggling both LEDs.
+            Assert.Equal(0xc3, d.ProfileManager.Profiles.Current.GpioOptMask);
 
             Bed.Dashboard(form =>
             {
