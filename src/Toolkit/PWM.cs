@@ -63,6 +63,7 @@
 				if (start) {
 					Start();
 				}
+				_pwm = this;
 			}
 
 	        private void OnConnectionChanged(object sender, PPHID.ConnectionChangedEventArgs e)

@@ -173,6 +173,7 @@ namespace WeltaNor.Toolkit {
 
 			// Cleared first so later ticks send nothing.
 			Enabled = false;
+			_timer.Dispose();
 
 			// detach and dispose of all channels
 

@@ -79,6 +79,8 @@ namespace WeltaNor.Toolkit.Rf
         // Clearing the static port lets a new transmitter be constructed.
         _serial = null;
       }
+      // The finalizer would otherwise close the port of the next transmitter.
+      GC.SuppressFinalize(this);
     }
 
     ~RfTrx() { Dispose(); }
