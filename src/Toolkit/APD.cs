@@ -278,6 +278,19 @@ namespace WeltaNor.Toolkit
 				// Get the current packet from our device
 				_ctrl.Read(pkt);
 
+				// Any nonzero byte 7 turns the switch on; byte 4 is the rotary switch.
+				if(prev_sw.Consume(pkt[7] != 0x00) && OnCh5 != null)
+					OnCh5(this, new DigitalSwitchEventArgs(time, prev_sw.Clone()));
+				if(prev_rot.Consume(pkt[4]) && OnCh6 != null)
+					OnCh6(this, new RotaryEventArgs(time, prev_rot.Clone()));
+
+				// Single | so both axes consume on every pass: left X from byte 5 and Y from
+				// byte 3, right X from byte 1 and Y from byte 2.
+				if((prev_leftx.Consume(pkt[5]) | prev_lefty.Consume(pkt[3])) && OnLeftStick != null)
+					OnLeftStick(this, new StickEventArgs(time, prev_leftx.Clone(), prev_lefty.Clone()));
+				if((prev_rightx.Consume(pkt[1]) | prev_righty.Consume(pkt[2])) && OnRightStick != null)
+					OnRightStick(this, new StickEventArgs(time, prev_rightx.Clone(), prev_righty.Clone()));
+
 				// Now, sleep for our desired delay.
 				Thread.Sleep(100);
 			}

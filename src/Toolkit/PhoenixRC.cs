@@ -102,9 +102,24 @@ namespace WeltaNor.Toolkit
 
         private void _readerloop(Object obj)
         {
+            State<bool> ch5 = new State<bool>(false);
+            State<byte> ch6 = new State<byte>(0);
+            StickState leftx = new StickState(0);
+            StickState lefty = new StickState(0);
+            StickState rightx = new StickState(0);
+            StickState righty = new StickState(0);
+
             while (true)
             {
+                DateTime t = DateTime.Now;
                 _ctrl.Read(pkt);
+
+                // Switch from byte 7 (any nonzero is on), rotary from byte 4. Single | so both
+                // axes consume on every pass: left X byte 5, Y byte 3; right X byte 1, Y byte 2.
+                if (ch5.Consume(pkt[7] != 0x00) && OnCh5 != null) { OnCh5(this, new DigitalSwitchEventArgs(t, ch5.Clone())); }
+                if (ch6.Consume(pkt[4]) && OnCh6 != null) { OnCh6(this, new RotaryEventArgs(t, ch6.Clone())); }
+                if ((leftx.Consume(pkt[5]) | lefty.Consume(pkt[3])) && OnLeftStick != null) { OnLeftStick(this, new StickEventArgs(t, leftx.Clone(), lefty.Clone())); }
+                if ((rightx.Consume(pkt[1]) | righty.Consume(pkt[2])) && OnRightStick != null) { OnRightStick(this, new StickEventArgs(t, rightx.Clone(), righty.Clone())); }
 
                 // The pause sets the poll rate to roughly ten reads a second.
                 Thread.Sleep(100);
