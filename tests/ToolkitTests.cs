@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using WeltaNor.Toolkit;
+using Xunit;
+
+namespace WeltaNor.Tests
+{
+    public class ToolkitTests
+    {
+        [DllImport("User32.dll")]
+        static extern int LastVirtualKey();
+
+        [Fact]
+        public void MediaKeysSendTheirVirtualKeys()
+        {
+            var keys = new Dictionary<Action, int>
+            {
+                { MediaKeys.LauchWebHome, 0xac }, { MediaKeys.LauchWebSearch, 0xaa }, { MediaKeys.LaunchMail, 0xb4 },
+                { MediaKeys.LaunchMediaPlayer, 0xb5 }, { MediaKeys.TogglePlayPause, 0xb3 }, { MediaKeys.Stop, 0xb2 },
+                { MediaKeys.SkipNext, 0xb0 }, { MediaKeys.SkipPrev, 0xb1 }, { MediaKeys.VolumeUp, 0xaf },
+                { MediaKeys.VolumeDown, 0xae }, { MediaKeys.ToggleMute, 0xad },
+            };
+            foreach (var k in keys)
+            {
+                k.Key();
+                Assert.Equal(k.Value, LastVirtualKey());
+            }
+        }
+
+        public enum Lights { Off, On }
+
+        static HttpStatusCode Get(string url)
+        {
+            try
+            {
+                using (var r = (HttpWebResponse)WebRequest.Create(url).GetResponse()) return r.StatusCode;
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                return ((HttpWebResponse)e.Response).StatusCode;
+            }
+        }
+
+        [Fact]
+        public void WebServerDispatchesEnumCommands()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var url = string.Format("http://127.0.0.1:{0}/tinyweb/", port);
+            var server = new WebServer(false, url);
+            var raw = new List<string>();
+            var commands = new List<object>();
+            server.OnRawHttpRequest += (s, e) => { lock (raw) raw.Add(e.Context.Request.Url.AbsolutePath); };
+            var handler = server.BindCommandEnum(typeof(Lights));
+            handler.OnCommand += (s, e) =>
+            {
+                lock (commands) commands.Add(e.Enumvalue);
+                if (e.Enumvalue.Equals(Lights.Off)) e.Result = WebServer.CommandHandler.Result.Error;
+            };
+            Assert.Throws<PPException>(() => server.BindCommandEnum(typeof(Lights)));
+            Assert.Throws<PPException>(() => server.BindCommandEnum(typeof(string)));
+            Assert.True(server.Start());
+            try
+            {
+                Assert.Equal(HttpStatusCode.OK, Get(url + "lights/on"));
+                Assert.Equal(HttpStatusCode.InternalServerError, Get(url + "Lights/Off"));
+                Assert.Equal(HttpStatusCode.InternalServerError, Get(url + "Lights/Blue"));
+                Assert.Equal(HttpStatusCode.OK, Get(url + "other"));
+            }
+            finally { server.Stop(); }
+            Assert.Equal(new object[] { Lights.On, Lights.Off }, commands);
+            Assert.Equal(new[] { "/tinyweb/lights/on", "/tinyweb/Lights/Off", "/tinyweb/Lights/Blue", "/tinyweb/other" }, raw);
+        }
+
+        [Fact]
+        public void HiResStopwatchCountsMicroseconds()
+        {
+            var watch = new HiResStopwatch();
+            watch.Start();
+            Thread.Sleep(50);
+            watch.Stop();
+            Assert.InRange(watch.ElapsedMicroSeconds, 50000, 1000000);
+            Assert.Equal(watch.ElapsedMilliseconds, watch.ElapsedMicroSeconds / 1000);
+        }
+    }
+}
