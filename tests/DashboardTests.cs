@@ -29,19 +29,27 @@ namespace WeltaNor.Tests
         {
             Bed.Device.ProfileManager.Profiles.Current = Bed.Device.ProfileManager.Profiles[0];
             var form = new Dashboard();
-            form.Show();
-            var speed = Bed.Field<ToolStripStatusLabel>(form, "toolStripSpeed");
-            Bed.Until(() => speed.Text == "Samplerate: 500 Hz");
-            Assert.Equal("WeltaNor Dashboard - Profile #1", form.Text);
-            Assert.Equal("Connected - Profile #1", Bed.Status(form));
+            try
+            {
+                form.Show();
+                var speed = Bed.Field<ToolStripStatusLabel>(form, "toolStripSpeed");
+                Bed.Until(() => speed.Text == "Samplerate: 500 Hz", 10000);
+                Assert.Equal("WeltaNor Dashboard - Profile #1", form.Text);
+                Assert.Equal("Connected - Profile #1", Bed.Status(form));
 
-            Bed.Board.Unplug();
-            Bed.Until(() => Bed.Status(form) == "NOT Connected");
-            Bed.Board.Plug();
-            Bed.Until(() => Bed.Status(form) == "Connected - Profile #1");
+                Bed.Board.Unplug();
+                Bed.Until(() => Bed.Status(form) == "NOT Connected");
+                Bed.Board.Plug();
+                Bed.Until(() => Bed.Status(form) == "Connected - Profile #1");
 
-            Bed.Menu(form, "File", "Exit").PerformClick();
-            Assert.True(form.IsDisposed);
+                Bed.Menu(form, "File", "Exit").PerformClick();
+                Assert.True(form.IsDisposed);
+            }
+            finally
+            {
+                Bed.Board.Plug();
+                form.Close();
+            }
         }
 
         [Fact]

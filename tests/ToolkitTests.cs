@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using WeltaNor.Toolkit;
 using Xunit;
@@ -33,15 +35,19 @@ namespace WeltaNor.Tests
 
         public enum Lights { Off, On }
 
-        static HttpStatusCode Get(string url)
+        /// <summary>
+        /// Sends a GET on a connection of its own and returns the status code of the reply.
+        /// </summary>
+        static int Get(int port, string path)
         {
-            try
+            using (var client = new TcpClient("127.0.0.1", port))
+            using (var stream = client.GetStream())
             {
-                using (var r = (HttpWebResponse)WebRequest.Create(url).GetResponse()) return r.StatusCode;
-            }
-            catch (WebException e) when (e.Response != null)
-            {
-                return ((HttpWebResponse)e.Response).StatusCode;
+                client.ReceiveTimeout = 10000;
+                var request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nConnection: close\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                var status = new StreamReader(stream, Encoding.ASCII).ReadLine();
+                return int.Parse(status.Split(' ')[1]);
             }
         }
 
@@ -68,10 +74,10 @@ namespace WeltaNor.Tests
             Assert.True(server.Start());
             try
             {
-                Assert.Equal(HttpStatusCode.OK, Get(url + "lights/on"));
-                Assert.Equal(HttpStatusCode.InternalServerError, Get(url + "Lights/Off"));
-                Assert.Equal(HttpStatusCode.InternalServerError, Get(url + "Lights/Blue"));
-                Assert.Equal(HttpStatusCode.OK, Get(url + "other"));
+                Assert.Equal(200, Get(port, "/tinyweb/lights/on"));
+                Assert.Equal(500, Get(port, "/tinyweb/Lights/Off"));
+                Assert.Equal(500, Get(port, "/tinyweb/Lights/Blue"));
+                Assert.Equal(200, Get(port, "/tinyweb/other"));
             }
             finally { server.Stop(); }
             Assert.Equal(new object[] { Lights.On, Lights.Off }, commands);

@@ -29,7 +29,7 @@ namespace WeltaNor.Toolkit
             new OutputPort(scl, true, Port.Trigger.Disabled, null);
             new OutputPort(sda, true, Port.Trigger.Disabled, null);
 
-            _bus = new Port.Bus(new Pin[] { scl, sda });
+            _bus = new Port.Bus(new Pin[] { sda, scl });
             // The 7-bit address is pre-shifted: 0x50 becomes 0xA0, and _start ORs in 1 for a read,
             // giving 0xA1.
             _addr = (byte)(address << 1);
@@ -37,6 +37,7 @@ namespace WeltaNor.Toolkit
 
         private void _start(bool read)
         {
+            _bus.Value = 3; // Both lines high, so a repeated start also has SDA to pull low
             _bus.Value = 2; // Start condition
             _bus.Value = 0;
             _writebyte((byte)(_addr | (read ? 1 : 0))); // Write address + read/write
@@ -61,7 +62,7 @@ namespace WeltaNor.Toolkit
                 _bus.Value = 0;
             }
 
-            _bus.Value = 2; // SDA = 1
+            _bus.Value = 2; // SCL = 1, the ACK clock
             // A low SDA here means the slave acknowledged the byte.
             Boolean ack = ((_bus.Value & 1) == 0); // SDA (0 == ACK)
             _bus.Value = 0; // SDA = 0
@@ -85,7 +86,7 @@ namespace WeltaNor.Toolkit
                 _bus.Value = 0; // SCL = 0
             }
 
-            _bus.Value = 2; // SDA = 1
+            _bus.Value = 2; // SCL = 1, the ACK clock
             Boolean ack = ((_bus.Value & 1) == 0); // SDA (0 == ACK)
             _bus.Value = 0; // SDA = 0
 

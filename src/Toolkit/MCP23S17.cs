@@ -1280,13 +1280,14 @@ namespace WeltaNor.Toolkit
         {
             // Example: 3 words need 6 reply bytes.
             length <<= 1;   //* length to octets
-            byte[] exo = new byte[2];
+            byte[] exo = new byte[2 + length];
             byte[] exi = new byte[length];
 
             exo[0] = _opc_rd;
             exo[1] = reg;
 
-            _spi.WriteRead(exo, 0, 2, exi, offset, length, 2);
+            // The reply bytes are clocked after the opcode and register and land from exi[0].
+            _spi.WriteRead(exo, 0, 2 + length, exi, 0, length, 2);
 
             int i = 0;
             int j = offset;
@@ -1593,7 +1594,7 @@ namespace WeltaNor.Toolkit
                 data[0] = _ic._opc_rd;
                 data[1] = GPIOA;
 
-                _ic._spi.WriteRead(data, 0, 2, data, 2 + offset, length, 2);
+                _ic._spi.WriteRead(data, 0, 2 + length, data, 2 + offset, length, 2);
             }
 
             public void ReadData(DataBuffer db)

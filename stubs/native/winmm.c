@@ -1,5 +1,7 @@
 /* Stand-in for the Windows multimedia timer (winmm.dll), loaded by Mono as libwinmm.so:
  * timeSetEvent calls the callback from its own thread every `delay` ms until timeKillEvent. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdlib.h>
 #include <time.h>
@@ -20,27 +22,49 @@ static void add_ms(struct timespec *t, long ms)
     t->tv_nsec %= 1000000000L;
 }
 
-/* Each callback runs on a thread of its own that ends with it: a thread that called into managed
- * code stays known to Mono, which waits for it at exit, while on Windows the timer's thread never
- * holds up the process. */
-static void *call(void *arg)
+/* On Windows the timer's thread is not the runtime's and never holds up the process's exit.
+ * Mono keeps a thread that called into managed code and waits for it at exit, so once attached
+ * the thread asks Mono, through its embedding API, to leave it alone; near exit it stops. */
+static int (*shutting_down)(void);
+
+static int not_managed(void *thread)
 {
-    struct timer *t = arg;
-    t->proc(t->id, 0, t->user, 0, 0);
-    return NULL;
+    return 0;
+}
+
+static void release_from_runtime(void)
+{
+    void *(*root)(void) = (void *(*)(void))dlsym(RTLD_DEFAULT, "mono_get_root_domain");
+    void (*set_domain)(void *, int) = (void (*)(void *, int))dlsym(RTLD_DEFAULT, "mono_domain_set");
+    void *(*current)(void) = (void *(*)(void))dlsym(RTLD_DEFAULT, "mono_thread_current");
+    void (*manage)(void *, int (*)(void *)) = (void (*)(void *, int (*)(void *)))dlsym(RTLD_DEFAULT, "mono_thread_set_manage_callback");
+    void *(*enter)(void *) = (void *(*)(void *))dlsym(RTLD_DEFAULT, "mono_threads_enter_gc_unsafe_region");
+    void (*leave)(void *, void *) = (void (*)(void *, void *))dlsym(RTLD_DEFAULT, "mono_threads_exit_gc_unsafe_region");
+    void *stackdata, *cookie;
+
+    shutting_down = (int (*)(void))dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
+    if (!root || !set_domain || !current || !manage || !enter || !leave)
+        return;
+    cookie = enter(&stackdata);
+    set_domain(root(), 0);
+    manage(current(), not_managed);
+    leave(cookie, &stackdata);
 }
 
 static void *run(void *arg)
 {
     struct timer *t = arg;
     struct timespec next, now;
-    pthread_t th;
+    int calls = 0;
     clock_gettime(CLOCK_MONOTONIC, &next);
-    while (t->alive) {
+    while (t->alive && !(shutting_down && shutting_down())) {
         add_ms(&next, t->delay);
         clock_nanosleep(CLOCK_MONOTONIC, TIMER_ABSTIME, &next, NULL);
-        if (t->alive && pthread_create(&th, NULL, call, t) == 0)
-            pthread_join(th, NULL);
+        if (t->alive) {
+            t->proc(t->id, 0, t->user, 0, 0);
+            if (calls++ == 0)
+                release_from_runtime();
+        }
         /* A late callback restarts the schedule rather than firing to catch up. */
         clock_gettime(CLOCK_MONOTONIC, &now);
         if (now.tv_sec > next.tv_sec + 1)
