@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using WeltaNor.Stubs;
@@ -43,7 +44,7 @@ namespace WeltaNor.Tests
             {
                 if (Board.IsPlugged == false) Board.Plug();
                 Device d = null;
-                Boxes(() => { d = Device.Current; if (!d.IsConnected) d = new Device(); }, "OK");
+                Boxes(() => { d = Device.Current; Settle(); if (!d.IsConnected) d = new Device(); }, "OK");
                 Until(() => d.IsConnected);
                 return d;
             }
@@ -108,14 +109,29 @@ namespace WeltaNor.Tests
         }
 
         /// <summary>
+        /// Pumps this thread's window messages until the device's event handlers are done: they
+        /// run holding the device's lock and invoke on the windows' thread.
+        /// </summary>
+        public static void Settle()
+        {
+            var sync = Device.Current._sync;
+            Until(() =>
+            {
+                if (!Monitor.TryEnter(sync)) return false;
+                Monitor.Exit(sync);
+                return true;
+            });
+        }
+
+        /// <summary>
         /// Pumps this thread's window messages until cond holds.
         /// </summary>
-        public static void Until(Func<bool> cond, int ms = 5000)
+        public static void Until(Func<bool> cond, int ms = 5000, [CallerLineNumber] int line = 0)
         {
             var end = DateTime.Now.AddMilliseconds(ms);
             while (!cond())
             {
-                Assert.True(DateTime.Now < end, "timed out");
+                Assert.True(DateTime.Now < end, "timed out waiting at line " + line);
                 Application.DoEvents();
                 Thread.Sleep(5);
             }
@@ -136,6 +152,7 @@ namespace WeltaNor.Tests
             }
             finally
             {
+                Settle();
                 form.Close();
             }
         }

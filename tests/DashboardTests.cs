@@ -39,8 +39,10 @@ namespace WeltaNor.Tests
 
                 Bed.Board.Unplug();
                 Bed.Until(() => Bed.Status(form) == "NOT Connected");
+                Bed.Settle();
                 Bed.Board.Plug();
                 Bed.Until(() => Bed.Status(form) == "Connected - Profile #1");
+                Bed.Settle();
 
                 Bed.Menu(form, "File", "Exit").PerformClick();
                 Assert.True(form.IsDisposed);
@@ -48,6 +50,7 @@ namespace WeltaNor.Tests
             finally
             {
                 Bed.Board.Plug();
+                Bed.Settle();
                 form.Close();
             }
         }
