@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -119,8 +120,9 @@ namespace WeltaNor.Tests
             });
 
             // A new Device reads the saved profiles from the EEPROM, not from the registry cache.
+            var id = Bed.Device.DeviceId;
             Bed.Device.Dispose();
-            Util.WinReg.Current[Bed.Board.Path.Aggregate("", (h, c) => h + ((int)c).ToString("x2"))] = new byte[16];
+            Util.WinReg.Current[id] = new byte[16];
             var d = Bed.Device;
             Assert.Equal("Bench", d.Name);
             Assert.Equal(115384, d.Baudrate);
@@ -166,7 +168,8 @@ namespace WeltaNor.Tests
             {
                 var dir = Bed.Board.Directions;
                 var seen = new HashSet<byte>();
-                Bed.Board.OnOutputsChanged += levels => { lock (seen) seen.Add(levels); };
+                Action<byte> observer = levels => { lock (seen) seen.Add(levels); };
+                Bed.Board.OnOutputsChanged += observer;
                 Bed.Menu(form, "Tools", "Test", "Test LEDs", "All ON").PerformClick();
                 Assert.Equal(0, Bed.Board.Directions);
                 Assert.Equal(0xff, Bed.Board.Levels);
@@ -176,6 +179,7 @@ namespace WeltaNor.Tests
                 Bed.Menu(form, "Tools", "Test", "Test LEDs", "Cycle").PerformClick();
                 Bed.Until(() => Bed.Status(form) == "Done cycling LEDs", 40000);
                 Assert.Equal(dir, Bed.Board.Directions);
+                Bed.Board.OnOutputsChanged -= observer;
                 lock (seen) Assert.Subset(seen, new HashSet<byte> { 1, 2, 4, 8, 16, 32, 64, 128, 85, 170 });
             });
         }
