@@ -39,8 +39,10 @@ namespace WeltaNor
         /// </summary>
         public Device(int refreshRateHz=MaxRefreshRateHz, bool asyncEvents=false) : base(0x04d8,0xF7EB,0x0011)
         {
-           // Rates above 500 Hz are rejected before anything is registered or started.
+           // Rates above 500 Hz are rejected; the base constructor has already opened the board, so
+           // it is let go again.
            if(refreshRateHz > MaxRefreshRateHz) {
+                base.Dispose();
                 throw new PPException(String.Format("Sample rate exceed maximum of {0}", MaxRefreshRateHz));
             }
             
@@ -204,7 +206,10 @@ namespace WeltaNor
 
         internal void DeregisterPort(Port port) {
             lock(_ports) {
-                _ports.Remove(port.Mask);
+                // Only the port that holds the pin lets it go; a refused port never held it.
+                Port owner;
+                if(_ports.TryGetValue(port.Mask, out owner) && owner == port)
+                    _ports.Remove(port.Mask);
             }
         }
 

@@ -24,6 +24,59 @@ namespace WeltaNor.Tests
             lock (bytes) return bytes.ToList();
         }
 
+        /// <summary>
+        /// Makes a second instance on a thread of its own, so that no stack keeps the refused object
+        /// from the collector, then runs the finalizers. The test host ignores exceptions on the
+        /// finalizer thread (a program dies of them), so what is checked is the first instance.
+        /// </summary>
+        static void Refused(Action make)
+        {
+            Exception refusal = null;
+            var t = new Thread(() => { try { make(); } catch (Exception e) { refusal = e; } });
+            t.Start();
+            t.Join();
+            Assert.NotNull(refusal);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
+        [Fact]
+        public void RefusedSecondInstancesLeaveTheFirstWorking()
+        {
+            Bed.Device.Configure(0x00);
+            Bed.Drive(0);
+            using (var lamp = new InputPort(Device.Pin.Gpio4, name: "lamp"))
+            {
+                int changes = 0;
+                lamp.OnValueChanged += (s, e) => Interlocked.Increment(ref changes);
+                Refused(() => new InputPort(Device.Pin.Gpio4));
+                Assert.Throws<PPException>(() => new OutputPort(Device.Pin.Gpio4));
+                Bed.Board.Drive(0x10);
+                Bed.Until(() => changes == 1);
+            }
+            using (var pwm = new PWM(50, true))
+            {
+                Refused(() => new PWM());
+                Assert.Contains("ff00ff00", Util.ToHex(Sent(() => Thread.Sleep(100)).ToArray(), false));
+            }
+            using (var servo = new ServoController())
+            {
+                servo.Channels.Add(new ServoController.Channel(Device.Pin.Gpio2));
+                Refused(() => new ServoController());
+                Assert.NotEmpty(Sent(() => Thread.Sleep(100)));
+            }
+            using (var nexa = new Nexa())
+            {
+                Refused(() => new Waveman());
+                Assert.NotEmpty(Sent(() => nexa.Send("A1", true)));
+            }
+            Bed.Device.Configure(0xff);
+            Bed.Device.Dispose();
+            Refused(() => new Device(600));
+            using (var d = new Device(250))
+                Assert.True(d.IsConnected);
+        }
+
         [Fact]
         public void ComPortNameFindsTheBoardsSerialPortWhichLoopsBack()
         {

@@ -209,7 +209,8 @@
 			// Clean exit
 			public virtual void Dispose ()
 			{
-			   if (disposed)
+			   // A refused generator never started its worker and owns nothing to tear down.
+			   if (disposed || _workerthread == null)
 			      return;
 			   
 		        // Order matters: flag the abort, wake the worker, and join it before the event and

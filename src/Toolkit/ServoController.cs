@@ -168,7 +168,8 @@ namespace WeltaNor.Toolkit {
 		}
 
 		public virtual void Dispose() {
-			if( disposed ) return;
+			// A refused controller never got its timer, and owns nothing to tear down.
+			if( disposed || _timer == null ) return;
 			disposed = true;
 
 			// Cleared first so later ticks send nothing.

@@ -21,8 +21,12 @@ namespace WeltaNor.Toolkit.Rf
       TsCount = (int)Math.Round(Trf * (double)Sf, 0);
       symbols = new Dictionary<char, string>();
       // The port is static, so only one transmitter may exist until the current one is disposed.
-      if (_serial != null) 
+      // A refused one must not close and clear that port when it is finalized.
+      if (_serial != null)
+      {
+        GC.SuppressFinalize(this);
         throw new NotImplementedException("Multi-serial mgr not implemented!");
+      }
         
       _serial = Device.Current.SerialPort;
       _serial.BaudRate = Sf;
