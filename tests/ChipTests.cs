@@ -72,11 +72,13 @@ namespace WeltaNor.Tests
             }, () =>
             {
                 Assert.True(i2c.Write(new byte[] { 0x10, 0x20 }));
-                Assert.Equal(new[] { "S", "a0", "A", "10", "A", "20", "A" }, tokens);
+                Assert.Equal(new[] { "S", "a0", "A", "10", "A", "20", "A", "P" }, tokens);
+                Assert.Equal(0xc0, Bed.Board.Levels & 0xc0);
                 tokens.Clear();
                 var read = new byte[1];
                 Assert.True(i2c.WriteRead(new byte[] { 0x10 }, read));
-                Assert.Equal(new[] { "S", "a0", "A", "10", "A", "S", "a1", "A", "ff", "A" }, tokens);
+                Assert.Equal(new[] { "S", "a0", "A", "10", "A", "S", "a1", "A", "ff", "A", "P" }, tokens);
+                Assert.Equal(0xc0, Bed.Board.Levels & 0xc0);
             });
             // The I2C's pins stay claimed; a new Device has none.
             Bed.Device.Dispose();

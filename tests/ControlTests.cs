@@ -73,11 +73,19 @@ namespace WeltaNor.Tests
                 ((Button)toggling.Controls[0]).PerformClick();
                 Assert.Equal(0x20, Bed.Board.Levels & 0x70);
             }
-            finally
+            finally { form.Close(); }
+
+            // The closed form's buttons let their pins go to the next form's.
+            form = new Form();
+            var again = new PushButton { Pin = Device.Pin.Gpio6, Type = PushButton.SwitchType.Toggling };
+            form.Controls.Add(again);
+            try
             {
-                form.Close();
-                foreach (var b in new[] { momentary, sticky, toggling }) b.Port.Dispose();
+                form.Show();
+                ((Button)again.Controls[0]).PerformClick();
+                Assert.Equal(0x40, Bed.Board.Levels & 0x40);
             }
+            finally { form.Close(); }
         }
     }
 }

@@ -18,6 +18,11 @@ namespace WeltaNor.Controls
             {
                 components.Dispose();
             }
+            // The pin is let go with the control, so a new button can take it.
+            if (disposing && (_port != null))
+            {
+                _port.Dispose();
+            }
             base.Dispose(disposing);
         }
 

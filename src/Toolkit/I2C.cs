@@ -105,13 +105,15 @@ namespace WeltaNor.Toolkit
         /// <returns>True is success</returns>
         public Boolean Write(byte[] data)
         {
-            // On false, _writebyte has already sent a stop and the remaining bytes are not sent.
+            // On false, _writebyte has already sent a stop and the remaining bytes are not sent; on
+            // success the transfer ends with a stop too.
             _start(false);
             for (Int32 i = 0; i < data.Length; i++) {
                 if (!_writebyte(data[i])) {
                     return false;
                 }
             }
+            _stop();
             return true;
         }
 
@@ -137,6 +139,7 @@ namespace WeltaNor.Toolkit
                     return false;
                 }
             }
+            _stop();
             return true;
         }
 
