@@ -106,7 +106,18 @@ namespace WeltaNor
                 // The file's GUID is skipped. StoreOnDevice gives the device a new GUID rather
                 // than the one in the file.
                 io.Seek(16, SeekOrigin.Begin);
-                LoadFromStream(io);
+                var before = new MemoryStream();
+                SaveToStream(before);
+                try{
+                    LoadFromStream(io);
+                }
+                catch(Profile.CRCException)
+                {
+                    // a damaged file brings back the profiles held before the import
+                    before.Seek(16, SeekOrigin.Begin);
+                    LoadFromStream(before);
+                    return false;
+                }
                 StoreOnDevice();
             }
             return true;

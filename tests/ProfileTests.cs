@@ -39,6 +39,18 @@ namespace WeltaNor.Tests
             Assert.Equal(new[] { "Export Exported" }, Bed.Boxes(() => d.ProfileManager.Profiles[5].Export(one), one));
             Assert.Equal(24, new FileInfo(one).Length);
 
+            var damaged = Bed.NewFile("damaged.ppp");
+            var bytes = File.ReadAllBytes(file);
+            bytes[32 + 3 * 24 + 3] ^= 0xff;
+            File.WriteAllBytes(damaged, bytes);
+            profiles[5].Name = "Kept";
+            var eeprom = new Device.EEPROM(d).Read(224).ToArray();
+            Assert.False(d.ProfileManager.Import(damaged));
+            Assert.Equal(8, profiles.Count);
+            Assert.Equal("Kept", profiles[5].Name);
+            Assert.Equal("Profile #4", d.Name);
+            Assert.Equal(eeprom, new Device.EEPROM(d).Read(224).ToArray());
+
             d.ProfileManager.Profiles[5].RestoreDefaults();
             Assert.Equal("Profile #6", d.ProfileManager.Profiles[5].Name);
             d.ProfileManager.Profiles[2].Name = "Gone";
