@@ -273,7 +273,7 @@ namespace WeltaNor
 				pkt[10] = (byte)(d & 0xff);
 		}
 		private int GetBaudrate(byte[] pkt) {
-				int d = (pkt[9]<<8) + pkt[10] + 1;
+				int d = (pkt[9]<<8) + pkt[10];
 				return BaudrateFromDivisor(d);
 		}
 
@@ -470,9 +470,7 @@ namespace WeltaNor
 		/// notified while the _ports lock is held.
 		/// </summary>
 		private void NotifyGpioChanged(GpioChangedEventArgs e) {
-			if(OnGpioChanged != null) {
-				OnGpioChanged(this,e);
-            }
+			OnGpioChanged?.Invoke(this,e);
 
             lock(_ports) {
 				foreach(var p in _ports.Values) {
@@ -618,9 +616,9 @@ namespace WeltaNor
                     if(_avg_ticks.Count > 0) {
                         _avg_ticks.Add((int)(now - _flast).Ticks);
                     } else {
-                        // With no entry yet there is no previous timestamp, so the timer period in
-                        // ticks (10000 per ms) is used.
-                        _avg_ticks.Add(_w32tmr.Period*10000);
+                        // With no entry yet there is no previous timestamp, so eight timer periods
+                        // in ticks (10000 per ms) are used.
+                        _avg_ticks.Add(8*_w32tmr.Period*10000);
                     }
                     _flast = now;
                 }

@@ -122,6 +122,11 @@ namespace WeltaNor {
         else
           if ((_device_lock != null) && (_device_lock.WaitOne(100)))
           _device_id = id;
+          else {
+            // The reservation is another's: its semaphore is let go, never released.
+            _device_lock.Close();
+            _device_lock = null;
+          }
 
         return (_device_id != null);
       } catch { return false; }
@@ -130,17 +135,21 @@ namespace WeltaNor {
     public virtual void Dispose() {
       if (Interlocked.CompareExchange(ref disposed, new object(), null) != null) return;
 
-      if (_conn_timer != null) {
-        _conn_timer.Dispose();
-        _conn_timer = null;
-      }
+      Application.ApplicationExit -= new EventHandler(Application_ApplicationExit);
+      // Under the lock, so a reconnection tick past its disposed check still finds its timer.
+      lock (_sync) {
+        if (_conn_timer != null) {
+          _conn_timer.Dispose();
+          _conn_timer = null;
+        }
 
-      if (_device != null) {
-        _device.Dispose();
-        _device = null;
-      }
+        if (_device != null) {
+          _device.Dispose();
+          _device = null;
+        }
 
-      _unlockDevice();
+        _unlockDevice();
+      }
     }
 
     ~PPHID() {
@@ -173,9 +182,7 @@ namespace WeltaNor {
       int status = conn ? 1 : 0;
       if (status != _priorstatus) {
         _priorstatus = status;
-        if (OnConnectionChanged != null) {
-          OnConnectionChanged(this, new ConnectionChangedEventArgs(conn, surprise));
-        }
+        OnConnectionChanged?.Invoke(this, new ConnectionChangedEventArgs(conn, surprise));
       }
     }
 

@@ -80,7 +80,7 @@ namespace WeltaNor
                 // and ToggleDown when it is false (true ^ false).
                 if (_trigger == Trigger.Toggle || ((_trigger != Trigger.ToggleUp) ^ Value))
                 {
-                    OnValueChangedEvent(this, new ValueChangedEventArgs(Value, e));
+                    OnValueChangedEvent?.Invoke(this, new ValueChangedEventArgs(Value, e));
                 }
             }
         }
@@ -232,7 +232,7 @@ namespace WeltaNor
                 {
                     // Both the value and the diff are mapped to bus bit positions. For bits {0x04,
                     // 0x01}, GpioMask 0x05 gives 3 and diff 0x01 gives 2.
-                    OnBusChangedEvent(this, new BusChangedEventArgs(Assemble(e.GpioMask), Assemble(change)));
+                    OnBusChangedEvent?.Invoke(this, new BusChangedEventArgs(Assemble(e.GpioMask), Assemble(change)));
                 }
             }
             

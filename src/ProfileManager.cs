@@ -68,7 +68,7 @@ namespace WeltaNor
         public bool Export(string path)
         {
             // Export(string) returns true or throws; the dialog overload maps false to Abort.
-            using (FileStream io = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            using (FileStream io = File.Open(path, FileMode.Create, FileAccess.ReadWrite))
             {
                 SaveToStream(io);
                 io.Close();
@@ -579,8 +579,8 @@ namespace WeltaNor
                     CheckPathExists = true,
                 };
 
-                // bail out if user cancels
-                var rt = dlg.ShowDialog(owner);
+                // bail out if user cancels; a given path is written without asking
+                var rt = path != null ? DialogResult.OK : dlg.ShowDialog(owner);
                 if (rt != DialogResult.OK) return rt;
 
                 // open selected file and save to it
@@ -612,8 +612,15 @@ namespace WeltaNor
             public byte GpioDefMask { get; set; }
             public byte GpioOptMask { get; set; }
             public int Baudrate { get; set; }
-            public bool InvertUartLogic { get; set; }
-            public bool HwFlowControl { get; set; }
+            // Both flags live in the option mask, so they are saved with it.
+            public bool InvertUartLogic {
+                get { return (GpioOptMask & 2) != 0; }
+                set { GpioOptMask = (byte)(value ? GpioOptMask | 2 : GpioOptMask & ~2); }
+            }
+            public bool HwFlowControl {
+                get { return (GpioOptMask & 1) != 0; }
+                set { GpioOptMask = (byte)(value ? GpioOptMask | 1 : GpioOptMask & ~1); }
+            }
 
             #endregion
 

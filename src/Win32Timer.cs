@@ -28,6 +28,8 @@
 	      // Will throw PPException on error
 	      public void Start()
 	      {
+	         // A running timer is killed first, so a second Start leaves no timer firing unseen.
+	         Stop();
 	         try {
 			 	// A period of 0 leaves the timer idle, and IsRunning stays false.
 			 	if (_period == 0) {

@@ -123,6 +123,10 @@ namespace WeltaNor.Tests
             }, new byte[] { 0, 0, 100, 50, 0, 0, 0, 0 }, new byte[] { 0, 0, 100, 60, 0, 0, 0, 0 });
             Assert.Equal(new[] { "steering=100", "throttle=50", "throttle=60" }, events);
             var reader = Reader(dongle);
+            var second = new VRCDongle();
+            second.Dispose();
+            using (var third = new VRCDongle())
+                Assert.False(Bed.Field<PPHID>(third, "_pad").IsConnected);
             dongle.Dispose();
             Assert.False(reader.IsAlive);
         }

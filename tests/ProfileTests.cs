@@ -29,14 +29,16 @@ namespace WeltaNor.Tests
 
             var file = Path.GetTempFileName();
             profiles[5].Name = "Exported";
+            profiles[5].InvertUartLogic = true;
             Assert.True(d.ProfileManager.Export(file));
             profiles[5].Name = "Changed";
             Assert.True(d.ProfileManager.Import(file));
             Assert.Equal("Exported", d.ProfileManager.Profiles[5].Name);
+            Assert.True(d.ProfileManager.Profiles[5].InvertUartLogic);
             Assert.Equal("Profile #4", d.Name);
 
             var one = Bed.NewFile("one.ppp");
-            Assert.Equal(new[] { "Export Exported" }, Bed.Boxes(() => d.ProfileManager.Profiles[5].Export(one), one));
+            Assert.Empty(Bed.Boxes(() => d.ProfileManager.Profiles[5].Export(one), one));
             Assert.Equal(24, new FileInfo(one).Length);
 
             var damaged = Bed.NewFile("damaged.ppp");

@@ -107,10 +107,7 @@ namespace WeltaNor.Property
         private void _port_OnValueChanged(WeltaNor.Port sender, Port.ValueChangedEventArgs e)
         { // need to propagate the event ...  in this case OnValueChangedEvent
 
-            if (OnValueChangedEvent != null)
-            {
-                OnValueChangedEvent(this, e);
-            }
+            OnValueChangedEvent?.Invoke(this, e);
         }
 
         private bool disposed;
