@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using WeltaNor.Controls;
 using Xunit;
@@ -81,6 +82,18 @@ namespace WeltaNor.Tests
                 led0.PerformClick();
                 Assert.Equal(0, Bed.Board.Levels & 1);
                 Bed.Until(() => led0.BackColor == Color.PeachPuff);
+
+                // The marker 20 pixels left of the newest column shows the sample of 10 ticks back,
+                // and the readout keeps it while the trace moves on.
+                tabs.SelectedIndex = 2;
+                Bed.Until(() => analyzer.Visible && Bed.Field<ulong>(analyzer, "_ticks") > 20);
+                typeof(Analyzer).GetMethod("pnlDisplay_MouseMove", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(analyzer, new object[] { null, new MouseEventArgs(MouseButtons.None, 0, 588, 100, 0) });
+                var soi = Bed.Field<object>(analyzer, "_soi");
+                Assert.True(Bed.Field<DateTime>(soi, "time") < DateTime.Now.AddMilliseconds(-150));
+                var ticks = Bed.Field<ulong>(analyzer, "_ticks");
+                Bed.Until(() => Bed.Field<ulong>(analyzer, "_ticks") > ticks + 5);
+                Assert.Same(soi, Bed.Field<object>(analyzer, "_soi"));
             });
         }
 
@@ -117,6 +130,9 @@ namespace WeltaNor.Tests
                 name.Text = "Bench";
                 baud.Text = "923077";
                 Assert.Equal(new[] { "Baudrate should be an integer number between 300 and 923 076" }, Bed.Boxes(() => Bed.Field<Button>(config, "btnAddApply").PerformClick(), "OK"));
+                baud.SelectedIndex = 6;
+                Bed.Field<Button>(config, "btnAddApply").PerformClick();
+                Assert.Equal(57692, Device.Current.Baudrate);
             });
 
             // A new Device reads the saved profiles from the EEPROM, not from the registry cache.

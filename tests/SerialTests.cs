@@ -117,7 +117,7 @@ namespace WeltaNor.Tests
                 Bed.Menu(form, "Tools", "Test", "UART Loop back").PerformClick();
                 Bed.Until(() => texts.Contains("Test succeeded @ 921 600 baud"), 30000);
                 Bed.Until(() => Bed.Menu(form, "File").Enabled, 5000);
-                Assert.Equal(new[] { "9 600", "19 200", "38 400", "56 600", "115 200", "230 400", "460 800", "921 600" },
+                Assert.Equal(new[] { "9 600", "19 200", "38 400", "57 600", "115 200", "230 400", "460 800", "921 600" },
                     texts.Where(t => t.StartsWith("Test succeeded @ ")).Select(t => t.Substring(17, t.Length - 22)));
                 Assert.DoesNotContain(texts, t => t.StartsWith("Failed") || t.StartsWith("An error") || t.StartsWith("Timeout"));
             });

@@ -71,6 +71,14 @@ namespace WeltaNor.Controls
             {
                 components.Dispose();
             }
+            if (disposing && _buf != null)
+            {
+                // The drawing surfaces from InitLayout, the font and the refresh timer go too.
+                _buf.Dispose();
+                _gpx.Dispose();
+                afont.Dispose();
+                _refreshtimer?.Dispose();
+            }
             base.Dispose(disposing);
         }
 
@@ -230,7 +238,10 @@ namespace WeltaNor.Controls
 
         private void SetSOIByPoint(Point point)
         {
-            lock (_mem) _soi = _mem[0];
+            // The newest column is drawn at x 608, and each tick moves the trace 2 pixels left and
+            // adds 10 samples. For example, x 600 shows the sample from 4 ticks back.
+            int ticks = Math.Max(0, 608 - point.X) / 2;
+            lock (_mem) _soi = _mem[-10 * ticks];
         }
 
         /// <summary>
@@ -256,8 +267,9 @@ namespace WeltaNor.Controls
             {
                 lock (_mem) _mem.Add(sample = new Sample() { diff = diff, mask=_mem[0].mask});
             }
-            // sample is always set here, because the two loops together run 10 times.
-            _soi = sample;
+            // sample is always set here, because the two loops together run 10 times. While the
+            // marker is shown, the readout keeps the sample under it.
+            if (!pnlMarker.Visible) _soi = sample;
             RenderBuffer(true);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Windows.Forms;
 
 namespace WeltaNor.Controls
@@ -24,7 +25,7 @@ namespace WeltaNor.Controls
             this.InitializeComponent();
             _busy_stack = new Stack<bool>();
 
-            if (this.DesignMode)
+            if (this.DesignMode || LicenseManager.UsageMode == LicenseUsageMode.Designtime)
                 return;
 
             _ppu = Device.Current;

@@ -242,10 +242,10 @@ namespace WeltaNor.Controls
             System.Threading.Timer tm = null;
             tm = new System.Threading.Timer(delegate(object foo)
             {
-                // The timer is stopped on its first tick, so the 1000 ms period never runs the
+                // The timer is disposed on its first tick, so the 1000 ms period never runs the
                 // restore a second time. tm is already assigned by then, because the first tick
                 // comes after 5000 ms.
-                tm.Change(-1, -1);
+                tm.Dispose();
                 _ppu.AlterGPIO(mask, (byte)~mask);
                 _ppu.ProfileManager.Profiles.PopCurrent();
                 SetStatusText("Test completed");
@@ -391,7 +391,7 @@ namespace WeltaNor.Controls
             // we're alone, less sample frequency worries
 
             int[] baud_rates = new int[] {
-                    9600, 19200, 38400, 56600, 115200, 230400, 460800, 921600
+                    9600, 19200, 38400, 57600, 115200, 230400, 460800, 921600
                 };
 
             for (int baud_rate_index = 0; 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -33,7 +34,7 @@ namespace WeltaNor.Controls
             this.InitializeComponent();
             _busy_stack = new Stack<bool>();
             // In design mode there is no device, so nothing touches Device.Current.
-            if (this.DesignMode)
+            if (this.DesignMode || LicenseManager.UsageMode == LicenseUsageMode.Designtime)
                 return;
             _ppu = Device.Current;
             _mgr = _ppu.ProfileManager;

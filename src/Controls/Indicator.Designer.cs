@@ -10,6 +10,10 @@ namespace WeltaNor.Controls
       {
         components.Dispose();
       }
+      if (disposing && (_gpx != null))
+      {
+        _gpx.Dispose();
+      }
       base.Dispose(disposing);
     }
 

@@ -112,6 +112,7 @@ namespace WeltaNor.Controls
       // size.
       if (this.Size.Width != ledsizes[(int)_bulb])
         SetBulb();
+      base.OnResize(e);
     }
 
     public Device.Pin Pin
