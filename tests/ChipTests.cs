@@ -71,14 +71,13 @@ namespace WeltaNor.Tests
                 }
             }, () =>
             {
-                Assert.True(i2c.Write(new byte[] { 0x10, 0x20 }));
-                Assert.Equal(new[] { "S", "a0", "A", "10", "A", "20", "A", "P" }, tokens);
+                // Nothing on the bench answers I2C, so the address goes unacknowledged.
+                Assert.False(i2c.Write(new byte[] { 0x10, 0x20 }));
+                Assert.Equal(new[] { "S", "a0", "N", "P" }, tokens);
                 Assert.Equal(0xc0, Bed.Board.Levels & 0xc0);
                 tokens.Clear();
-                var read = new byte[1];
-                Assert.True(i2c.WriteRead(new byte[] { 0x10 }, read));
-                Assert.Equal(new[] { "S", "a0", "A", "10", "A", "S", "a1", "A", "ff", "A", "P" }, tokens);
-                Assert.Equal(0xc0, Bed.Board.Levels & 0xc0);
+                Assert.False(i2c.WriteRead(new byte[] { 0x10 }, new byte[1]));
+                Assert.Equal(new[] { "S", "a0", "N", "P" }, tokens);
             });
             // The I2C's pins stay claimed; a new Device has none.
             Bed.Device.Dispose();
@@ -163,6 +162,9 @@ namespace WeltaNor.Tests
                 var samples = new ushort[4];
                 ibus.BurstRead(samples);
                 Assert.Equal(new ushort[] { 5, 5, 5, 5 }, samples);
+                samples = new ushort[4];
+                ibus.BurstRead(samples, 1, 2);
+                Assert.Equal(new ushort[] { 0, 5, 5, 0 }, samples);
                 chip.Inputs = 0x8200;
                 System.Threading.Thread.Sleep(100);
                 Assert.Equal(new[] { "GPIO_13=True", "bus 5/5" }, seen);
@@ -179,10 +181,14 @@ namespace WeltaNor.Tests
                 Assert.Equal(0x42, chip.Pins & 0xff);
                 direct.WriteData(direct.CreateDataBuffer(new ushort[] { 0x11, 0x22 }));
                 Assert.Equal(0x22, chip.Pins & 0xff);
+                var bytes = direct.CreateDataBuffer(new byte[] { 0x11, 0x22, 0x33, 0x44 });
+                Assert.Equal(2, bytes.Length);
+                direct.WriteData(bytes);
+                Assert.Equal(0x44, chip.Pins & 0xff);
                 chip.Inputs = 0x5500;
                 var data = direct.CreateDataBuffer(3);
                 direct.ReadData(data);
-                Assert.Equal(new ushort[] { 0x5522, 0x5522, 0x5522 }, new[] { data[0], data[1], data[2] });
+                Assert.Equal(new ushort[] { 0x5544, 0x5544, 0x5544 }, new[] { data[0], data[1], data[2] });
 
                 var irq = new List<int>();
                 direct.OnInterrupt += (mask, value, time) => { lock (irq) irq.Add(mask); };
@@ -191,6 +197,13 @@ namespace WeltaNor.Tests
                 Bed.Until(() => irq.Count == 1);
                 Assert.Equal(0x0200, irq[0]);
                 direct.Dispose();
+            }
+            // A chip strapped to address 5 answers its own opcode.
+            using (var chip = new Mcp23s17Chip(Bed.Board, 0, 1, 2, 3, address: 5))
+            using (var mcp = new MCP23S17(new SPI(new SPI.Configuration(Device.Pin.Gpio0, Device.Pin.Gpio1, Device.Pin.Gpio2, Device.Pin.Gpio3, false, true)), Device.Pin.nap0, 5))
+            {
+                mcp.CreateOutputPort(Pins.GPIO_0, true);
+                Assert.Equal(1, chip.Pins & 1);
             }
         }
     }

@@ -22,7 +22,7 @@ namespace WeltaNor.Tests
 
         /// <summary>
         /// Plugs a stand-in device, starts the controller on it, feeds it reports and returns the
-        /// events raised. The controller's reader loops for good, so it is let go with the run.
+        /// events raised. A reader that loops for good runs in the background, so it ends with the run.
         /// </summary>
         static List<string> Events<T>(int vid, int pid, int length, Func<T> start, Action<T, List<string>> subscribe, params byte[][] reports)
         {
@@ -30,7 +30,7 @@ namespace WeltaNor.Tests
             pad.Plug();
             var events = new List<string>();
             var controller = start();
-            Reader(controller).IsBackground = true;
+            Assert.True(Reader(controller).IsBackground || controller is VRCDongle);
             subscribe(controller, events);
             foreach (var r in reports)
                 pad.Queue(r);

@@ -16,6 +16,9 @@ namespace WeltaNor.Tests
         [DllImport("User32.dll")]
         static extern int LastVirtualKey();
 
+        [DllImport("User32.dll")]
+        static extern int LastKeyFlags();
+
         [Fact]
         public void MediaKeysSendTheirVirtualKeys()
         {
@@ -30,6 +33,7 @@ namespace WeltaNor.Tests
             {
                 k.Key();
                 Assert.Equal(k.Value, LastVirtualKey());
+                Assert.Equal(2, LastKeyFlags());
             }
         }
 

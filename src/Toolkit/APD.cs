@@ -248,8 +248,9 @@ namespace WeltaNor.Toolkit
 			// them into events to generate.
 			_reader = new Thread(_readerloop);
 			// _readerloop takes an object, so this runs it as a ParameterizedThreadStart with a
-			// null argument. The thread is not marked IsBackground and the loop never exits, so it
-			// keeps the process alive until stopped some other way.
+			// null argument. The loop never exits, so the thread is a background one that does not
+			// keep the process alive.
+			_reader.IsBackground = true;
 			_reader.Start();
 		}
 
@@ -279,17 +280,17 @@ namespace WeltaNor.Toolkit
 				_ctrl.Read(pkt);
 
 				// Any nonzero byte 7 turns the switch on; byte 4 is the rotary switch.
-				if(prev_sw.Consume(pkt[7] != 0x00) && OnCh5 != null)
-					OnCh5(this, new DigitalSwitchEventArgs(time, prev_sw.Clone()));
-				if(prev_rot.Consume(pkt[4]) && OnCh6 != null)
-					OnCh6(this, new RotaryEventArgs(time, prev_rot.Clone()));
+				if(prev_sw.Consume(pkt[7] != 0x00))
+					OnCh5?.Invoke(this, new DigitalSwitchEventArgs(time, prev_sw.Clone()));
+				if(prev_rot.Consume(pkt[4]))
+					OnCh6?.Invoke(this, new RotaryEventArgs(time, prev_rot.Clone()));
 
 				// Single | so both axes consume on every pass: left X from byte 5 and Y from
 				// byte 3, right X from byte 1 and Y from byte 2.
-				if((prev_leftx.Consume(pkt[5]) | prev_lefty.Consume(pkt[3])) && OnLeftStick != null)
-					OnLeftStick(this, new StickEventArgs(time, prev_leftx.Clone(), prev_lefty.Clone()));
-				if((prev_rightx.Consume(pkt[1]) | prev_righty.Consume(pkt[2])) && OnRightStick != null)
-					OnRightStick(this, new StickEventArgs(time, prev_rightx.Clone(), prev_righty.Clone()));
+				if(prev_leftx.Consume(pkt[5]) | prev_lefty.Consume(pkt[3]))
+					OnLeftStick?.Invoke(this, new StickEventArgs(time, prev_leftx.Clone(), prev_lefty.Clone()));
+				if(prev_rightx.Consume(pkt[1]) | prev_righty.Consume(pkt[2]))
+					OnRightStick?.Invoke(this, new StickEventArgs(time, prev_rightx.Clone(), prev_righty.Clone()));
 
 				// Now, sleep for our desired delay.
 				Thread.Sleep(100);

@@ -97,16 +97,16 @@ namespace WeltaNor.Toolkit
                 _ctrl.Read(pkt);
 
                 // Any nonzero byte 7 counts as the switch being on.
-                if (o1.Consume((pkt[7] & 0xFF) != 0x00) && OnCh5 != null) { OnCh5.Invoke(this, new DigitalSwitchEventArgs(t, o1.Clone())); }
-                if (o2.Consume(pkt[4]) && OnCh6 != null) { OnCh6.Invoke(this, new RotaryEventArgs(t, o2.Clone())); }
+                if (o1.Consume((pkt[7] & 0xFF) != 0x00)) { OnCh5?.Invoke(this, new DigitalSwitchEventArgs(t, o1.Clone())); }
+                if (o2.Consume(pkt[4])) { OnCh6?.Invoke(this, new RotaryEventArgs(t, o2.Clone())); }
                 // Single | so both Consume calls run every pass. With ||, the Y update would be
                 // skipped whenever X changed, leaving o4 stale. Both axes are sent when either
                 // moves: X from byte 5, Y from byte 3.
-                if ((o3.Consume(pkt[5]) | o4.Consume(pkt[3])) && OnLeftStick != null) { OnLeftStick.Invoke(this, new StickEventArgs(t, o3.Clone(), o4.Clone())); }
+                if (o3.Consume(pkt[5]) | o4.Consume(pkt[3])) { OnLeftStick?.Invoke(this, new StickEventArgs(t, o3.Clone(), o4.Clone())); }
                 // Same non-short-circuit rule here: X from byte 1, Y from byte 2.
                 if ((o5.Consume(pkt[1]) | o6.Consume(pkt[2])))
                 {
-                    if (OnRightStick != null) { OnRightStick.Invoke(this, new StickEventArgs(t, o5.Clone(), o6.Clone())); }
+                    OnRightStick?.Invoke(this, new StickEventArgs(t, o5.Clone(), o6.Clone()));
                 }
             }
         }
@@ -119,6 +119,8 @@ namespace WeltaNor.Toolkit
             // Started at once, so readings taken before anyone subscribes update the states
             // without raising events.
             _reader = new Thread(_readerloop);
+            // The reader never ends, so it must not keep the program alive.
+            _reader.IsBackground = true;
             _reader.Start();
         }
 

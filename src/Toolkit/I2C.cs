@@ -35,12 +35,12 @@ namespace WeltaNor.Toolkit
             _addr = (byte)(address << 1);
         }
 
-        private void _start(bool read)
+        private Boolean _start(bool read)
         {
             _bus.Value = 3; // Both lines high, so a repeated start also has SDA to pull low
             _bus.Value = 2; // Start condition
             _bus.Value = 0;
-            _writebyte((byte)(_addr | (read ? 1 : 0))); // Write address + read/write
+            return _writebyte((byte)(_addr | (read ? 1 : 0))); // Write address + read/write
         }
 
         private void _stop()
@@ -62,7 +62,8 @@ namespace WeltaNor.Toolkit
                 _bus.Value = 0;
             }
 
-            _bus.Value = 2; // SCL = 1, the ACK clock
+            _bus.Value = 1; // SDA released for the slave's ACK
+            _bus.Value = 3; // SCL = 1, the ACK clock
             // A low SDA here means the slave acknowledged the byte.
             Boolean ack = ((_bus.Value & 1) == 0); // SDA (0 == ACK)
             _bus.Value = 0; // SDA = 0
@@ -75,7 +76,7 @@ namespace WeltaNor.Toolkit
             }
         }
 
-        private Boolean _readbyte(out byte b)
+        private void _readbyte(out byte b, bool last)
         {
             b = 0;
             for (byte i = 0, j = 0x80; i < 8; i++, j >>= 1) {
@@ -86,16 +87,10 @@ namespace WeltaNor.Toolkit
                 _bus.Value = 0; // SCL = 0
             }
 
-            _bus.Value = 2; // SCL = 1, the ACK clock
-            Boolean ack = ((_bus.Value & 1) == 0); // SDA (0 == ACK)
-            _bus.Value = 0; // SDA = 0
-
-            if (ack) {
-                return true;
-            } else { 
-                _stop(); // send stop to avoid locking the bus
-                return false;
-            }
+            // The master acknowledges each byte but the last, after which it leaves SDA released
+            if (last) _bus.Value = 1;
+            _bus.Value = (byte)(last ? 3 : 2); // SCL = 1, the ACK clock
+            _bus.Value = 0; // SCL = 0
         }
 
         /// <summary>
@@ -107,7 +102,9 @@ namespace WeltaNor.Toolkit
         {
             // On false, _writebyte has already sent a stop and the remaining bytes are not sent; on
             // success the transfer ends with a stop too.
-            _start(false);
+            if (!_start(false)) {
+                return false;
+            }
             for (Int32 i = 0; i < data.Length; i++) {
                 if (!_writebyte(data[i])) {
                     return false;
@@ -125,7 +122,9 @@ namespace WeltaNor.Toolkit
         /// <returns>True if success</returns>
         public Boolean WriteRead(byte[] write, byte[] read)
         {
-            _start(false);
+            if (!_start(false)) {
+                return false;
+            }
             for (Int32 i = 0; i < write.Length; i++) {
                 if (!_writebyte(write[i])) {
                     return false;
@@ -133,11 +132,11 @@ namespace WeltaNor.Toolkit
             }
             // A repeated start switches to reading without a stop between the write and read
             // phases.
-            _start(true);
+            if (!_start(true)) {
+                return false;
+            }
             for (Int32 i = 0; i < read.Length; i++) {
-                if (!_readbyte(out read[i])) {
-                    return false;
-                }
+                _readbyte(out read[i], i == read.Length - 1);
             }
             _stop();
             return true;

@@ -94,7 +94,7 @@ namespace WeltaNor.Toolkit
 
         /// <summary>
         /// An hwAddr of 0xff leaves the opcodes unaddressed and HAEN off. Any other value uses only
-        /// its low two bits.
+        /// its low three bits.
         /// </summary>
         public MCP23S17(SPI spi, Device.Pin irqPin, byte hwAddr)
         {
@@ -143,10 +143,10 @@ namespace WeltaNor.Toolkit
              */
             if (hwAddr != 0xff)
             {
-                // Example: hwAddr 2 gives write opcode 0x44 and read opcode 0x45, and hwAddr 5 is
-                // masked to 1 (0x42/0x43). The bits are ORed in, so this must run only once.
-                _opc_wr |= (byte)((hwAddr & 0x03) << 1);
-                _opc_rd |= (byte)((hwAddr & 0x03) << 1);
+                // Example: hwAddr 2 gives write opcode 0x44 and read opcode 0x45, and hwAddr 5
+                // gives 0x4A/0x4B. The bits are ORed in, so this must run only once.
+                _opc_wr |= (byte)((hwAddr & 0x07) << 1);
+                _opc_rd |= (byte)((hwAddr & 0x07) << 1);
                 c |= IOCON_HAEN;
             }
 
@@ -301,9 +301,10 @@ namespace WeltaNor.Toolkit
                 }
             }
 
-            public _DataBuffer (byte[] data) : this (data.Length)
+            public _DataBuffer (byte[] data) : this ((data.Length + 1) / 2)
             {
-                for (int i = 0; i < _length; i++)
+                // Two bytes make one big-endian word.
+                for (int i = 0; i < data.Length; i++)
                 {
                     _data[i + 2] = data[i];
                 }                 
@@ -525,7 +526,6 @@ namespace WeltaNor.Toolkit
                  */
                 for (icnt = 0; icnt < pins.Length; icnt++)
                 {
-                    ((_Port)ports[icnt]).Bus = this;
                     // Duplicate pins in the argument list make Hashtable.Add throw.
                     porp.Add((UInt16)ports[icnt].Pin, ports[icnt]);
                 }
@@ -555,6 +555,10 @@ namespace WeltaNor.Toolkit
                     Mask |= fmsk;
                     fmsk <<= 1;
                 }
+
+                // The ports join the bus only once it is known to be valid.
+                foreach (_Port p in ordp)
+                    p.Bus = this;
 
                 _pins = new _PinArray(pins);
                 // Rebuilt in pin order, so Ports[i] matches Pins[i] and bus bit i, whatever order

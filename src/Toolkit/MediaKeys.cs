@@ -37,6 +37,11 @@ namespace WeltaNor.Toolkit
         private const byte VK_LAUNCH_APP2 = 0xB7;
 
         /// <summary>
+        /// The flag that sends a key's release.
+        /// </summary>
+        private const uint KEYEVENTF_KEYUP = 0x0002;
+
+        /// <summary>
         /// Sends a virtual key to the current application.
         /// </summary>
         [DllImport("User32.dll")]
@@ -47,10 +52,11 @@ namespace WeltaNor.Toolkit
         /// </summary>
         public static void LauchWebHome()
         {
-            // Flags 0 injects only a key-down transition into the system input stream, and scan
-            // code 0 leaves the virtual-key code as the only key identity. Every method below
-            // calls it the same way.
+            // Flags 0 injects the key-down transition into the system input stream and
+            // KEYEVENTF_KEYUP the key-up that releases it; scan code 0 leaves the virtual-key code
+            // as the only key identity. Every method below sends the pair the same way.
             keybd_event(VK_BROWSER_HOME, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_BROWSER_HOME, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -59,6 +65,7 @@ namespace WeltaNor.Toolkit
         public static void LauchWebSearch()
         {
             keybd_event(VK_BROWSER_SEARCH, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_BROWSER_SEARCH, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -67,6 +74,7 @@ namespace WeltaNor.Toolkit
         public static void LaunchMail()
         {
             keybd_event(VK_LAUNCH_MAIL, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_LAUNCH_MAIL, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -75,6 +83,7 @@ namespace WeltaNor.Toolkit
         public static void LaunchMediaPlayer()
         {
             keybd_event(VK_LAUNCH_MEDIA_SELECT, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_LAUNCH_MEDIA_SELECT, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -87,6 +96,7 @@ namespace WeltaNor.Toolkit
             // One call both starts and pauses, so a caller can't ask for a given state directly.
             // Two calls in a row return to where they began.
             keybd_event(VK_MEDIA_PLAY_PAUSE, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_MEDIA_PLAY_PAUSE, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -95,6 +105,7 @@ namespace WeltaNor.Toolkit
         public static void Stop()
         {
             keybd_event(VK_MEDIA_STOP, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_MEDIA_STOP, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -103,6 +114,7 @@ namespace WeltaNor.Toolkit
         public static void SkipNext()
         {
             keybd_event(VK_MEDIA_NEXT_TRACK, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_MEDIA_NEXT_TRACK, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -111,6 +123,7 @@ namespace WeltaNor.Toolkit
         public static void SkipPrev()
         {
             keybd_event(VK_MEDIA_PREV_TRACK, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_MEDIA_PREV_TRACK, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -121,6 +134,7 @@ namespace WeltaNor.Toolkit
             // Each call is one step, so raising by three steps takes three calls. There is no way
             // to set an absolute level here.
             keybd_event(VK_VOLUME_UP, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_VOLUME_UP, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -129,6 +143,7 @@ namespace WeltaNor.Toolkit
         public static void VolumeDown()
         {
             keybd_event(VK_VOLUME_DOWN, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_VOLUME_DOWN, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
 
         /// <summary>
@@ -139,6 +154,7 @@ namespace WeltaNor.Toolkit
             // Mute is also a toggle, and the current mute state is never read, so callers must
             // track it themselves if they need it.
             keybd_event(VK_VOLUME_MUTE, 0, 0, UIntPtr.Zero);
+            keybd_event(VK_VOLUME_MUTE, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
         }
     }
 }

@@ -88,6 +88,8 @@ namespace WeltaNor.Toolkit
             _ctrl.OnConnectionChanged += new PPHID.ConnectionChanged(_pad_OnConnectionChanged);
 
             _reader = new Thread(_readerloop);
+            // The reader never ends, so it must not keep the program alive.
+            _reader.IsBackground = true;
             _reader.Start();
         }
 
@@ -116,10 +118,10 @@ namespace WeltaNor.Toolkit
 
                 // Switch from byte 7 (any nonzero is on), rotary from byte 4. Single | so both
                 // axes consume on every pass: left X byte 5, Y byte 3; right X byte 1, Y byte 2.
-                if (ch5.Consume(pkt[7] != 0x00) && OnCh5 != null) { OnCh5(this, new DigitalSwitchEventArgs(t, ch5.Clone())); }
-                if (ch6.Consume(pkt[4]) && OnCh6 != null) { OnCh6(this, new RotaryEventArgs(t, ch6.Clone())); }
-                if ((leftx.Consume(pkt[5]) | lefty.Consume(pkt[3])) && OnLeftStick != null) { OnLeftStick(this, new StickEventArgs(t, leftx.Clone(), lefty.Clone())); }
-                if ((rightx.Consume(pkt[1]) | righty.Consume(pkt[2])) && OnRightStick != null) { OnRightStick(this, new StickEventArgs(t, rightx.Clone(), righty.Clone())); }
+                if (ch5.Consume(pkt[7] != 0x00)) { OnCh5?.Invoke(this, new DigitalSwitchEventArgs(t, ch5.Clone())); }
+                if (ch6.Consume(pkt[4])) { OnCh6?.Invoke(this, new RotaryEventArgs(t, ch6.Clone())); }
+                if (leftx.Consume(pkt[5]) | lefty.Consume(pkt[3])) { OnLeftStick?.Invoke(this, new StickEventArgs(t, leftx.Clone(), lefty.Clone())); }
+                if (rightx.Consume(pkt[1]) | righty.Consume(pkt[2])) { OnRightStick?.Invoke(this, new StickEventArgs(t, rightx.Clone(), righty.Clone())); }
 
                 // The pause sets the poll rate to roughly ten reads a second.
                 Thread.Sleep(100);

@@ -364,6 +364,8 @@ namespace WeltaNor.Toolkit
 					// reentrant on the same thread, so that call returns at the check above.
 					_disposed = true;
 					_cfg.Dispose();
+					// The bus goes too, so it no longer follows the device's pin changes.
+					_bus.Dispose();
 				}
 				finally
 				{

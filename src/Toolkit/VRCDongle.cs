@@ -35,7 +35,7 @@ namespace WeltaNor.Toolkit
         public event StateChanged OnThrottleChanged;
 
         private Thread _reader;
-        private bool _reader_stop;
+        private volatile bool _reader_stop;
 
         private VRCHID _pad;
 
@@ -56,8 +56,8 @@ namespace WeltaNor.Toolkit
 
                 // Steering is byte 2, throttle byte 3. Handlers get a clone, so later passes don't
                 // change the value they hold.
-                if (s.Consume(pkt[2]) && OnSteeringChanged != null) { OnSteeringChanged.Invoke(this, new StateEventArgs(t, s.Clone())); }
-                if (t0.Consume(pkt[3]) && OnThrottleChanged != null) { OnThrottleChanged.Invoke(this, new StateEventArgs(t, t0.Clone())); }
+                if (s.Consume(pkt[2])) { OnSteeringChanged?.Invoke(this, new StateEventArgs(t, s.Clone())); }
+                if (t0.Consume(pkt[3])) { OnThrottleChanged?.Invoke(this, new StateEventArgs(t, t0.Clone())); }
             }
         }
 

@@ -74,49 +74,49 @@ namespace WeltaNor.Toolkit {
 
         // 22
         if (pad.Consume((byte)(pkt[22] & 0x0F)))
-          if (OnPad != null) OnPad(this, new PadEventArgs(now, pad.Clone()));
+          OnPad?.Invoke(this, new PadEventArgs(now, pad.Clone()));
 
         // 22 DigitalButtons
         if (back_button.Consume((pkt[22] & (byte)(0x20)) != 0))
-          if (OnDigitalButtonBack != null) OnDigitalButtonBack(this, new DigitalButtonEventArgs(now, back_button.Clone()));
+          OnDigitalButtonBack?.Invoke(this, new DigitalButtonEventArgs(now, back_button.Clone()));
         if (start_button.Consume((pkt[22] & (byte)(0x10)) != 0))
-          if (OnDigitalButtonStart != null) OnDigitalButtonStart(this, new DigitalButtonEventArgs(now, start_button.Clone()));
+          OnDigitalButtonStart?.Invoke(this, new DigitalButtonEventArgs(now, start_button.Clone()));
         if (ltb_button.Consume((pkt[22] & (byte)(0x40)) != 0))
-          if (OnDigitalButtonLeftThumb != null) OnDigitalButtonLeftThumb(this, new DigitalButtonEventArgs(now, ltb_button.Clone()));
+          OnDigitalButtonLeftThumb?.Invoke(this, new DigitalButtonEventArgs(now, ltb_button.Clone()));
         if (rtb_button.Consume((pkt[22] & (byte)(0x80)) != 0))
-          if (OnDigitalButtonRightThumb != null) OnDigitalButtonRightThumb(this, new DigitalButtonEventArgs(now, rtb_button.Clone()));
+          OnDigitalButtonRightThumb?.Invoke(this, new DigitalButtonEventArgs(now, rtb_button.Clone()));
 
         // 24
         if (A.Consume(pkt[24]))
-          if (OnButtonA != null) OnButtonA(this, new ButtonEventArgs(now, A.Clone()));
+          OnButtonA?.Invoke(this, new ButtonEventArgs(now, A.Clone()));
 
         // 25
         if (B.Consume(pkt[25]))
-          if (OnButtonB != null) OnButtonB(this, new ButtonEventArgs(now, B.Clone()));
+          OnButtonB?.Invoke(this, new ButtonEventArgs(now, B.Clone()));
 
         // 26
         if (X.Consume(pkt[26]))
-          if (OnButtonX != null) OnButtonX(this, new ButtonEventArgs(now, X.Clone()));
+          OnButtonX?.Invoke(this, new ButtonEventArgs(now, X.Clone()));
 
         // 27
         if (Y.Consume(pkt[27]))
-          if (OnButtonY != null) OnButtonY(this, new ButtonEventArgs(now, Y.Clone()));
+          OnButtonY?.Invoke(this, new ButtonEventArgs(now, Y.Clone()));
 
         // 28
         if (B2.Consume(pkt[28]))
-          if (OnButtonBlack != null) OnButtonBlack(this, new ButtonEventArgs(now, B2.Clone()));
+          OnButtonBlack?.Invoke(this, new ButtonEventArgs(now, B2.Clone()));
 
         // 29
         if (W.Consume(pkt[29]))
-          if (OnButtonWhite != null) OnButtonWhite(this, new ButtonEventArgs(now, W.Clone()));
+          OnButtonWhite?.Invoke(this, new ButtonEventArgs(now, W.Clone()));
 
         // 30
         if (L.Consume(pkt[30]))
-          if (OnLeftTrigger != null) OnLeftTrigger(this, new ButtonEventArgs(now, L.Clone()));
+          OnLeftTrigger?.Invoke(this, new ButtonEventArgs(now, L.Clone()));
 
         // 31
         if (R.Consume(pkt[31]))
-          if (OnRightTrigger != null) OnRightTrigger(this, new ButtonEventArgs(now, R.Clone()));
+          OnRightTrigger?.Invoke(this, new ButtonEventArgs(now, R.Clone()));
 
         // left stick
         Int16 x;
@@ -133,7 +133,7 @@ namespace WeltaNor.Toolkit {
         // The single | makes both axes consume. With || a change in X would skip LY.Consume, and
         // the event would carry a stale Y.
         if (LX.Consume(x) | LY.Consume(y))
-          if (OnLeftThumbStick != null) OnLeftThumbStick(this, new ThumbStickEventArgs(now, LX.Clone(), LY.Clone()));
+          OnLeftThumbStick?.Invoke(this, new ThumbStickEventArgs(now, LX.Clone(), LY.Clone()));
 
         //right stick
         x = pkt[37];  //high order byte
@@ -144,7 +144,7 @@ namespace WeltaNor.Toolkit {
         y += pkt[38]; //low order byte
 
         if (RX.Consume(x) | RY.Consume(y))
-          if (OnRightThumbStick != null) OnRightThumbStick(this, new ThumbStickEventArgs(now, RX.Clone(), RY.Clone()));
+          OnRightThumbStick?.Invoke(this, new ThumbStickEventArgs(now, RX.Clone(), RY.Clone()));
       }
     }
 
@@ -159,6 +159,8 @@ namespace WeltaNor.Toolkit {
       _pad.OnConnectionChanged += new PPHID.ConnectionChanged(_pad_OnConnectionChanged);
 
       _reader = new System.Threading.Thread(_readerloop);
+      // The reader never ends, so it must not keep the program alive.
+      _reader.IsBackground = true;
       _reader.Start();
 
     }
