@@ -146,8 +146,30 @@ namespace WeltaNor.Tests
                 Assert.False(pwm.IsRunning);
                 Thread.Sleep(200);
                 Assert.Empty(Sent(() => Thread.Sleep(100)));
+
+                // Unplugged, the generator stops; plugged again, it goes on.
+                pwm.Start();
+                Bed.Board.Unplug();
+                Bed.Until(() => !pwm.IsRunning);
+                Bed.Board.Plug();
+                Bed.Until(() => pwm.IsRunning);
+                Assert.Contains("ffffffffffff", Util.ToHex(Sent(() => Thread.Sleep(100)).ToArray(), false));
+                Assert.True(Bed.Field<Thread>(pwm, "_workerthread").IsBackground);
             }
             new PWM().Dispose();
+            // A disposed generator leaves the port alone when the board comes back.
+            Reconnect();
+            Assert.False(Device.Current.SerialPort.IsOpen);
+        }
+
+        /// <summary>
+        /// Disconnects the board and waits until it is connected again.
+        /// </summary>
+        static void Reconnect()
+        {
+            Device.Current.Disconnect();
+            Bed.Until(() => Device.Current.IsConnected);
+            Bed.Settle();
         }
 
         [Fact]
@@ -174,11 +196,26 @@ namespace WeltaNor.Tests
                 Bed.Board.Uart.OnBytes -= observer;
                 Bed.Until(() => arrived.Count == 1);
                 Assert.Equal(10d, arrived[0]);
+
+                // An offset moves the pulse at once; the angle plus offset stops at the maximum.
+                a.Offset = 10;
+                Bed.Board.Uart.OnBytes += observer;
+                Thread.Sleep(200);
+                Bed.Board.Uart.OnBytes -= observer;
+                a.Angle = 34;
+                Bed.Board.Uart.OnBytes += observer;
+                Thread.Sleep(200);
+                Bed.Board.Uart.OnBytes -= observer;
+                Assert.Equal(10, new ServoController.Channel(Device.Pin.Gpio3, false, 10f, 40f).MinAngle);
             }
+            Reconnect();
+            Assert.False(Device.Current.SerialPort.IsOpen);
             lock (pulses)
             {
                 Assert.Contains(pulses, p => p.Item1 == 0x04 && p.Item2.SequenceEqual(BitFiddle.GetBytes(new string('1', 128 + 112 - 20))));
                 Assert.Contains(pulses, p => p.Item1 == 0x20 && p.Item2.SequenceEqual(BitFiddle.GetBytes(new string('1', 128 + 112 + 40))));
+                Assert.Contains(pulses, p => p.Item1 == 0x04 && p.Item2.SequenceEqual(BitFiddle.GetBytes(new string('1', 128 + 112 - 40))));
+                Assert.Contains(pulses, p => p.Item1 == 0x04 && p.Item2.SequenceEqual(BitFiddle.GetBytes(new string('1', 128 + 112 - 70))));
             }
             Bed.Device.Configure(0xff);
         }
@@ -218,6 +255,8 @@ namespace WeltaNor.Tests
                     }
                 }
             }
+            using (var other = new NexaSelfLearning(6))
+                Assert.NotEqual(frames[1], Sent(() => other.Send("11", true)).Take(frames[1].Length));
             using (var trx = new RfTrx(350e-6, 74000))
             {
                 trx.AddSymbol('0', "1,3,1,3");

@@ -59,6 +59,8 @@
 				_ppu.OnConnectionChanged += new PPHID.ConnectionChanged(OnConnectionChanged);
 				DutyCycle = dutycycle;
 				_workerthread = new Thread(new ThreadStart(_pwmcycle));
+				// In the background, so a generator never disposed does not keep the program alive.
+				_workerthread.IsBackground = true;
 				_workerthread.Start();
 				if (start) {
 					Start();
@@ -136,7 +138,7 @@
 			public void Stop()
 			{
 				lock(_sync) {
-					if (!_running || !_ppu.IsConnected)
+					if (!_running)
 						return;
 					_sync.Reset();
 					_running = false;
@@ -213,8 +215,9 @@
 			   if (disposed || _workerthread == null)
 			      return;
 			   
-		        // Order matters: flag the abort, wake the worker, and join it before the event and
-		        // port it uses are disposed.
+		        // Order matters: leave the device's connection changes, flag the abort, wake the
+		        // worker, and join it before the event and port it uses are disposed.
+		        _ppu.OnConnectionChanged -= new PPHID.ConnectionChanged(OnConnectionChanged);
 		        _abort = true;
 		        _sync.Set();
 		        _workerthread.Join();

@@ -102,7 +102,7 @@ namespace WeltaNor.Toolkit {
 							// The bus has to select this pin before the pulse is written, or the
 							// pulse reaches the wrong servo.
 							Channels.Multiplex(i);
-							_sp.BaseStream.BeginWrite(b, 0, b.Length, new AsyncCallback(SendPulseDone), DateTime.Now );
+							_sp.BaseStream.BeginWrite(b, 0, b.Length, new AsyncCallback(SendPulseDone), _sp.BaseStream );
 							// Waits until 4.9 ms have passed before the bus switches to the next
 							// pin. Four channels take about 19.6 ms of the 20 ms period. The last
 							// channel does not wait.
@@ -117,7 +117,12 @@ namespace WeltaNor.Toolkit {
 			}
 		}
 		private void SendPulseDone( IAsyncResult iar ) {
-			_sp.BaseStream.EndWrite( iar );
+			// The write's own stream comes with it, as a disconnect may have nulled _sp. Errors are
+			// ignored because the device may already be gone.
+			try {
+				((System.IO.Stream)iar.AsyncState).EndWrite( iar );
+			} catch {
+			}
 		}
 
 		/// <summary>
@@ -175,6 +180,7 @@ namespace WeltaNor.Toolkit {
 			// Cleared first so later ticks send nothing.
 			Enabled = false;
 			_timer.Dispose();
+			_ppu.OnConnectionChanged -= new PPHID.ConnectionChanged( OnConnectionChanged );
 
 			// detach and dispose of all channels
 
@@ -260,12 +266,12 @@ namespace WeltaNor.Toolkit {
 			public Channel( Device.Pin pin ) : this(pin, false ) {}
 			public Channel( Device.Pin pin, bool inverted ) : this( pin, inverted, -45f,45f ) {}
 			/// <summary>
-			/// MinAngle is set while _angle_max is still 0, so a positive minangle is rejected
-			/// here.
+			/// The maximum is stored first, so MinAngle is checked against the one given.
 			/// </summary>
 			public Channel( Device.Pin pin, bool inverted, float minangle, float maxangle ) {
 				Pin        = pin;
 				_inverted  = inverted;
+				_angle_max = maxangle;
 				MinAngle   = minangle;
 				MaxAngle   = maxangle;
 				this.Angle = 0;
@@ -311,14 +317,15 @@ namespace WeltaNor.Toolkit {
 					double oldangle = _angle;
 					double val = value + Offset;
 					if( val < MinAngle ) val = MinAngle; 
-					else if( value > MaxAngle ) val = MaxAngle;
+					else if( val > MaxAngle ) val = MaxAngle;
 
+					// The index is set on every set, so a new Offset takes effect too. The cast
+					// truncates toward zero. For example, 10.4 degrees gives inc 20 and index 92, or
+					// 132 when inverted.
+					int inc = (int)(Config.BitsPerDegree*val);
+					State.Index = Config.CenterIndex + (Inverted ? inc : -inc);
 					if( _angle != value ) {
 						_angle = value;
-						// The cast truncates toward zero. For example, 10.4 degrees gives inc 20
-						// and index 92, or 132 when inverted.
-						int inc = (int)(Config.BitsPerDegree*val);
-						State.Index = Config.CenterIndex + (Inverted ? inc : -inc);
 						// OnChange fires only when the value changes, but the arrival timer below
 						// is restarted on every set.
 						if( OnChange != null ) OnChange( this, new ChangeEventArgs( Enabled, oldangle, _angle ) );

@@ -19,8 +19,8 @@ namespace WeltaNor.Toolkit.Rf {
 			_trx.AddSymbol('S', "1,10");
 			_trx.AddSymbol('p', "0,40");
 
-			// The command table is static, so only the first instance's id builds it; later ids
-			// are ignored.
+			// The command table is static and built by the first instance; Dispose clears it, so
+			// the next instance builds it with its own id.
 			if (commands != null)
 				return;
 
@@ -141,6 +141,7 @@ namespace WeltaNor.Toolkit.Rf {
 			if (_trx != null) {
 				_trx.Dispose();
 				_trx = null;
+				commands = null;
 			}
 		}
 

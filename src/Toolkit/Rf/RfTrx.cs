@@ -63,7 +63,7 @@ namespace WeltaNor.Toolkit.Rf
     public void Send(byte[] data, int offset = 0, int len = -1)
     {
       // A len of -1 sends from offset to the end of the array.
-      if (len == -1) len = data.Length;
+      if (len == -1) len = data.Length - offset;
       _serial.BaseStream.Write(data, offset, len);
       _serial.BaseStream.Flush();
     }
