@@ -178,6 +178,7 @@ namespace WeltaNor.Tests
             Bed.Device.Configure(0x00);
             var pulses = new List<Tuple<byte, byte[]>>();
             Action<byte[]> observer = b => { lock (pulses) pulses.Add(Tuple.Create(Bed.Board.Levels, b)); };
+            Action<int> listen = ms => { Bed.Board.Uart.OnBytes += observer; Thread.Sleep(ms); Bed.Board.Uart.OnBytes -= observer; };
             using (var servo = new ServoController())
             {
                 var a = new ServoController.Channel(Device.Pin.Gpio2);
@@ -191,21 +192,15 @@ namespace WeltaNor.Tests
                 a.Angle = 10;
                 b.Angle = -20;
                 Assert.Equal(new[] { 10d }, changes);
-                Bed.Board.Uart.OnBytes += observer;
-                Thread.Sleep(500);
-                Bed.Board.Uart.OnBytes -= observer;
+                listen(500);
                 Bed.Until(() => arrived.Count == 1);
                 Assert.Equal(10d, arrived[0]);
 
                 // An offset moves the pulse at once; the angle plus offset stops at the maximum.
                 a.Offset = 10;
-                Bed.Board.Uart.OnBytes += observer;
-                Thread.Sleep(200);
-                Bed.Board.Uart.OnBytes -= observer;
+                listen(200);
                 a.Angle = 34;
-                Bed.Board.Uart.OnBytes += observer;
-                Thread.Sleep(200);
-                Bed.Board.Uart.OnBytes -= observer;
+                listen(200);
                 Assert.Equal(10, new ServoController.Channel(Device.Pin.Gpio3, false, 10f, 40f).MinAngle);
             }
             Reconnect();

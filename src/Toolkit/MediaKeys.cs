@@ -48,15 +48,23 @@ namespace WeltaNor.Toolkit
         private static extern void keybd_event(byte virtualKeyCode, byte scancode, uint dwFlags, UIntPtr dwExtraInfo);
 
         /// <summary>
+        /// Presses and releases a key.
+        /// </summary>
+        private static void Press(byte key)
+        {
+            // Flags 0 injects the key-down transition into the system input stream and
+            // KEYEVENTF_KEYUP the key-up that releases it; scan code 0 leaves the virtual-key code
+            // as the only key identity.
+            keybd_event(key, 0, 0, UIntPtr.Zero);
+            keybd_event(key, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+        }
+
+        /// <summary>
         /// Sets the current page to the Home page.
         /// </summary>
         public static void LauchWebHome()
         {
-            // Flags 0 injects the key-down transition into the system input stream and
-            // KEYEVENTF_KEYUP the key-up that releases it; scan code 0 leaves the virtual-key code
-            // as the only key identity. Every method below sends the pair the same way.
-            keybd_event(VK_BROWSER_HOME, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_BROWSER_HOME, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_BROWSER_HOME);
         }
 
         /// <summary>
@@ -64,8 +72,7 @@ namespace WeltaNor.Toolkit
         /// </summary>
         public static void LauchWebSearch()
         {
-            keybd_event(VK_BROWSER_SEARCH, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_BROWSER_SEARCH, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_BROWSER_SEARCH);
         }
 
         /// <summary>
@@ -73,8 +80,7 @@ namespace WeltaNor.Toolkit
         /// </summary>
         public static void LaunchMail()
         {
-            keybd_event(VK_LAUNCH_MAIL, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_LAUNCH_MAIL, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_LAUNCH_MAIL);
         }
 
         /// <summary>
@@ -82,8 +88,7 @@ namespace WeltaNor.Toolkit
         /// </summary>
         public static void LaunchMediaPlayer()
         {
-            keybd_event(VK_LAUNCH_MEDIA_SELECT, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_LAUNCH_MEDIA_SELECT, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_LAUNCH_MEDIA_SELECT);
         }
 
         /// <summary>
@@ -95,8 +100,7 @@ namespace WeltaNor.Toolkit
         {
             // One call both starts and pauses, so a caller can't ask for a given state directly.
             // Two calls in a row return to where they began.
-            keybd_event(VK_MEDIA_PLAY_PAUSE, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_MEDIA_PLAY_PAUSE, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_MEDIA_PLAY_PAUSE);
         }
 
         /// <summary>
@@ -104,8 +108,7 @@ namespace WeltaNor.Toolkit
         /// </summary>
         public static void Stop()
         {
-            keybd_event(VK_MEDIA_STOP, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_MEDIA_STOP, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_MEDIA_STOP);
         }
 
         /// <summary>
@@ -113,8 +116,7 @@ namespace WeltaNor.Toolkit
         /// </summary>
         public static void SkipNext()
         {
-            keybd_event(VK_MEDIA_NEXT_TRACK, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_MEDIA_NEXT_TRACK, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_MEDIA_NEXT_TRACK);
         }
 
         /// <summary>
@@ -122,8 +124,7 @@ namespace WeltaNor.Toolkit
         /// </summary>
         public static void SkipPrev()
         {
-            keybd_event(VK_MEDIA_PREV_TRACK, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_MEDIA_PREV_TRACK, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_MEDIA_PREV_TRACK);
         }
 
         /// <summary>
@@ -133,8 +134,7 @@ namespace WeltaNor.Toolkit
         {
             // Each call is one step, so raising by three steps takes three calls. There is no way
             // to set an absolute level here.
-            keybd_event(VK_VOLUME_UP, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_VOLUME_UP, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_VOLUME_UP);
         }
 
         /// <summary>
@@ -142,8 +142,7 @@ namespace WeltaNor.Toolkit
         /// </summary>
         public static void VolumeDown()
         {
-            keybd_event(VK_VOLUME_DOWN, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_VOLUME_DOWN, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_VOLUME_DOWN);
         }
 
         /// <summary>
@@ -153,8 +152,7 @@ namespace WeltaNor.Toolkit
         {
             // Mute is also a toggle, and the current mute state is never read, so callers must
             // track it themselves if they need it.
-            keybd_event(VK_VOLUME_MUTE, 0, 0, UIntPtr.Zero);
-            keybd_event(VK_VOLUME_MUTE, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+            Press(VK_VOLUME_MUTE);
         }
     }
 }
