@@ -526,7 +526,7 @@ namespace WeltaNor
 
                 // Integer milliseconds: 500 Hz gives 2 ms.
                 int period_ms = (int)(1000d/sampleRate);
-                _w32tmr = new Win32TImer(this.sample_Tick, period_ms);
+                _w32tmr = new Win32Timer(this.sample_Tick, period_ms);
 
                 _demanded_samplerate = sampleRate;
                 SampleRate = sampleRate;    // Adjusts to preserve desired samplerate
@@ -546,7 +546,7 @@ namespace WeltaNor
                         _w32tmr.Period = 0;
                     } else {
                         int period = (1000/hz);
-                        period = Util.Max(Win32TImer.Caps.periodMin, Util.Min(period, Win32TImer.Caps.periodMax));
+                        period = Util.Max(Win32Timer.Caps.periodMin, Util.Min(period, Win32Timer.Caps.periodMax));
                         // An unchanged period returns early and keeps the running average.
                         if(period == _w32tmr.Period)
                             return;
@@ -567,7 +567,7 @@ namespace WeltaNor
                 _w32tmr.Stop();
                 _avg_ticks.Reset();
             }
-            private void sample_Tick(Win32TImer sender, Win32TImer.Win32TimerEventArgs ea) {
+            private void sample_Tick(Win32Timer sender, Win32Timer.Win32TimerEventArgs ea) {
                 var pkt = _ppu.ReadAll();
 
                 _gpio_mask = pkt[11];
@@ -630,7 +630,7 @@ namespace WeltaNor
 			private volatile byte _gpio_mask, _gpio_mask_last;
 			private DateTime _flast;
 			private Util.SlidingAverage _avg_ticks;
-		    private Win32TImer _w32tmr;
+		    private Win32Timer _w32tmr;
             private bool disposed=false;
             private int _fcount=0;
         }

@@ -7,7 +7,7 @@
 	
 	namespace WeltaNor
 	{
-	   internal class Win32TImer : IDisposable {
+	   internal class Win32Timer : IDisposable {
 	
 	      private const int    TIMERR_NOERROR = 0;
 	      private const int    TIME_PERIODIC = 1;
@@ -16,7 +16,7 @@
 	      public static TimerCaps Caps = _getcaps();
 	      
 	      // Public interface
-	      public Win32TImer(TickHandler tickhandler, int period)
+	      public Win32Timer(TickHandler tickhandler, int period)
 	      {
 	         // Kept in a field so the delegate stays reachable while winmm holds the callback; a
 	         // collected delegate would crash on the next tick.
@@ -37,7 +37,7 @@
 				}
 	            // Periodic mode with 10 ms resolution. The callback runs on a winmm thread, so
 	            // handlers that touch Windows Forms controls must marshal to the UI thread.
-	            _timerId = timeSetEvent(_period, 10, _timeproc, 0, Win32TImer.TIME_PERIODIC);
+	            _timerId = timeSetEvent(_period, 10, _timeproc, 0, Win32Timer.TIME_PERIODIC);
 	            // A zero id means failure. This exception is itself wrapped by the catch below.
 	            if (_timerId == 0) {
 	               throw new PPException("Win32 call to timeSetEvent failed");         
@@ -68,7 +68,7 @@
 			  set {
 				  // A value of 0 is accepted and disables the timer. A running timer restarts at
 				  // once with the new period.
-				  if (value < 0 || value > Win32TImer.Caps.periodMax) {
+				  if (value < 0 || value > Win32Timer.Caps.periodMax) {
 					  throw new ArgumentOutOfRangeException("Period", value, "Period out of range.");
 				  }
 				  _period = value;
@@ -80,7 +80,7 @@
 		  }
 		  
 		  public class Win32TimerEventArgs : EventArgs {}
-		  public delegate void TickHandler (Win32TImer sender, Win32TImer.Win32TimerEventArgs e);
+		  public delegate void TickHandler (Win32Timer sender, Win32Timer.Win32TimerEventArgs e);
 		  
 	      // Clean exit
 	      public void Dispose()
@@ -94,7 +94,7 @@
 	      }
 	   
 	      // Destructor - cleanup, if you skipped the Stop method...
-	      ~Win32TImer()
+	      ~Win32Timer()
 	      {
 	         // Stops the timer so winmm cannot call into a delegate whose owner is being
 	         // collected.
