@@ -6,15 +6,15 @@ namespace WeltaNor.Property {
     /// </summary>
     public class InvertUartLogic : Property {
         internal InvertUartLogic() : base(Pin.nap1) {
-            byte[] alt;
+            byte[] bytes;
 
             // Holding _ppu._sync keeps this device read from interleaving with other access to
             // _ppu.
             lock (_ppu._sync) {
-                alt = _ppu.ReadAll();
+                bytes = _ppu.ReadAll();
 
                 // Bit 0x02 of byte 0x08 reflects the current NAP1 inversion state.
-                Enabled = ((alt[0x08] & 0x02) != 0);
+                Enabled = ((bytes[0x08] & 0x02) != 0);
             }
         }
 

@@ -81,12 +81,12 @@ namespace WeltaNor.Toolkit
         private byte[] pkt = new byte[9];
         private void _readerloop(object obj)
         {
-            State<bool> o1 = new State<bool>(false);
-            State<byte> o2 = new State<byte>(0);
-            StickState o3 = new StickState(0);
-            StickState o4 = new StickState(0);
-            StickState o5 = new StickState(0);
-            StickState o6 = new StickState(0);
+            State<bool> ch5 = new State<bool>(false);
+            State<byte> ch6 = new State<byte>(0);
+            StickState leftx = new StickState(0);
+            StickState lefty = new StickState(0);
+            StickState rightx = new StickState(0);
+            StickState righty = new StickState(0);
 
             // Handlers run on this reader thread, not on the UI thread.
             while (true)
@@ -97,16 +97,16 @@ namespace WeltaNor.Toolkit
                 _ctrl.Read(pkt);
 
                 // Any nonzero byte 7 counts as the switch being on.
-                if (o1.Consume((pkt[7] & 0xFF) != 0x00)) { OnCh5?.Invoke(this, new DigitalSwitchEventArgs(t, o1.Clone())); }
-                if (o2.Consume(pkt[4])) { OnCh6?.Invoke(this, new RotaryEventArgs(t, o2.Clone())); }
+                if (ch5.Consume((pkt[7] & 0xFF) != 0x00)) { OnCh5?.Invoke(this, new DigitalSwitchEventArgs(t, ch5.Clone())); }
+                if (ch6.Consume(pkt[4])) { OnCh6?.Invoke(this, new RotaryEventArgs(t, ch6.Clone())); }
                 // Single | so both Consume calls run every pass. With ||, the Y update would be
-                // skipped whenever X changed, leaving o4 stale. Both axes are sent when either
+                // skipped whenever X changed, leaving lefty stale. Both axes are sent when either
                 // moves: X from byte 5, Y from byte 3.
-                if (o3.Consume(pkt[5]) | o4.Consume(pkt[3])) { OnLeftStick?.Invoke(this, new StickEventArgs(t, o3.Clone(), o4.Clone())); }
+                if (leftx.Consume(pkt[5]) | lefty.Consume(pkt[3])) { OnLeftStick?.Invoke(this, new StickEventArgs(t, leftx.Clone(), lefty.Clone())); }
                 // Same non-short-circuit rule here: X from byte 1, Y from byte 2.
-                if ((o5.Consume(pkt[1]) | o6.Consume(pkt[2])))
+                if ((rightx.Consume(pkt[1]) | righty.Consume(pkt[2])))
                 {
-                    OnRightStick?.Invoke(this, new StickEventArgs(t, o5.Clone(), o6.Clone()));
+                    OnRightStick?.Invoke(this, new StickEventArgs(t, rightx.Clone(), righty.Clone()));
                 }
             }
         }

@@ -1075,25 +1075,25 @@ namespace WeltaNor.Toolkit
             public DateTime itime;
         }
 
-        private void _RegisterPort(_Port pin)
+        private void _RegisterPort(_Port port)
         {
-            UInt16 Key = (UInt16)pin.Pin;
+            UInt16 Key = (UInt16)port.Pin;
 
             if (_pins.Contains(Key))
             {
-                throw new MCP23S17Exception("Pin already in use: " + pin.Name);
+                throw new MCP23S17Exception("Pin already in use: " + port.Name);
             }
 
-            _pins[Key] = pin;
+            _pins[Key] = port;
         }
 
-        private void _DeregisterPort(_Port pin)
+        private void _DeregisterPort(_Port port)
         {
-            UInt16 Key = (UInt16)pin.Pin;
+            UInt16 Key = (UInt16)port.Pin;
 
             if (!_pins.Contains(Key))
             {
-                throw new MCP23S17Exception("Pin inconsistency detected: " + pin.Name);
+                throw new MCP23S17Exception("Pin inconsistency detected: " + port.Name);
             }
 
             _pins.Remove(Key);
@@ -1135,12 +1135,12 @@ namespace WeltaNor.Toolkit
         private void isr_worker()
         {
             ISRData isrdata = null;
-            _Port pp;
+            _Port port;
 
             // Records the buses already notified for the current chip event, so a bus gets one
             // call per event even when several of its pins changed. It is cleared after each
             // event.
-            Hashtable pt = new Hashtable();
+            Hashtable notified = new Hashtable();
 
             while (true)
             {
@@ -1182,24 +1182,24 @@ namespace WeltaNor.Toolkit
 
                         lock (_pins)
                         {
-                            pp = (_Port)_pins[j];
+                            port = (_Port)_pins[j];
 
                             // Only exact _InterruptPort instances are notified. Flagged pins held
                             // by other port types, or by no port, are ignored.
-                            if (pp != null && pp.GetType().Equals(typeof(_InterruptPort)))
+                            if (port != null && port.GetType().Equals(typeof(_InterruptPort)))
                             {
                                 if (((_InterruptPort)_pins[j])._ISR(isrdata.itime, (isrdata.ivalue & j) != 0))
                                 {
-                                    if (pp._bus != null)
+                                    if (port._bus != null)
                                     {
-                                        if (!pt.Contains(pp._bus))
+                                        if (!notified.Contains(port._bus))
                                         {
                                             // The bus receives the full 16-bit masks and narrows
                                             // them itself.
-                                            pp._bus._ISR(isrdata.imask, isrdata.ivalue, isrdata.itime);
+                                            port._bus._ISR(isrdata.imask, isrdata.ivalue, isrdata.itime);
                                         }
 
-                                        pt[pp._bus] = 1;
+                                        notified[port._bus] = 1;
                                     }
                                 }
                             }
@@ -1214,7 +1214,7 @@ namespace WeltaNor.Toolkit
                  * Dispose ISRData object
                  */
                 isrdata = null;
-                pt.Clear ();
+                notified.Clear ();
 
                 /*
                  * Sleep to allow other threads to run

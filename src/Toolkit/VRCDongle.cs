@@ -46,8 +46,8 @@ namespace WeltaNor.Toolkit
         {
             DateTime t;
             byte[] pkt = new byte[8];
-            State<byte> s = new State<byte>(0);
-            State<byte> t0 = new State<byte>(0);
+            State<byte> steering = new State<byte>(0);
+            State<byte> throttle = new State<byte>(0);
 
             while (!_reader_stop)
             {
@@ -56,8 +56,8 @@ namespace WeltaNor.Toolkit
 
                 // Steering is byte 2, throttle byte 3. Handlers get a clone, so later passes don't
                 // change the value they hold.
-                if (s.Consume(pkt[2])) { OnSteeringChanged?.Invoke(this, new StateEventArgs(t, s.Clone())); }
-                if (t0.Consume(pkt[3])) { OnThrottleChanged?.Invoke(this, new StateEventArgs(t, t0.Clone())); }
+                if (steering.Consume(pkt[2])) { OnSteeringChanged?.Invoke(this, new StateEventArgs(t, steering.Clone())); }
+                if (throttle.Consume(pkt[3])) { OnThrottleChanged?.Invoke(this, new StateEventArgs(t, throttle.Clone())); }
             }
         }
 

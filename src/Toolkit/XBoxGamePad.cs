@@ -55,8 +55,8 @@ namespace WeltaNor.Toolkit {
       var B = new State<byte>(0);
       var X = new State<byte>(0);
       var Y = new State<byte>(0);
-      var W = new State<byte>(0);
-      var B2 = new State<byte>(0);
+      var White = new State<byte>(0);
+      var Black = new State<byte>(0);
       var L = new State<byte>(0);
       var R = new State<byte>(0);
       ThumbStickState LX = new ThumbStickState(0);
@@ -103,12 +103,12 @@ namespace WeltaNor.Toolkit {
           OnButtonY?.Invoke(this, new ButtonEventArgs(now, Y.Clone()));
 
         // 28
-        if (B2.Consume(pkt[28]))
-          OnButtonBlack?.Invoke(this, new ButtonEventArgs(now, B2.Clone()));
+        if (Black.Consume(pkt[28]))
+          OnButtonBlack?.Invoke(this, new ButtonEventArgs(now, Black.Clone()));
 
         // 29
-        if (W.Consume(pkt[29]))
-          OnButtonWhite?.Invoke(this, new ButtonEventArgs(now, W.Clone()));
+        if (White.Consume(pkt[29]))
+          OnButtonWhite?.Invoke(this, new ButtonEventArgs(now, White.Clone()));
 
         // 30
         if (L.Consume(pkt[30]))
