@@ -189,13 +189,13 @@ namespace WeltaNor
             var profile = ProfileManager.Profiles.Current;
             if(isinput) {
                 // Direction bit 1 means input and 0 output; only outputs get a default level.
-                profile.GpioDirMask |= (byte)port.Mask;    
+                profile.GpioDirMask |= port.Mask;    
             } else {
                 profile.GpioDirMask &= (byte)~port.Mask;    
             }
             if(!isinput) {
                 if(defaultValue) {
-                    profile.GpioDefMask |= (byte)port.Mask; 
+                    profile.GpioDefMask |= port.Mask; 
                 } else {
                     profile.GpioDefMask &= (byte)~port.Mask; 
                 }
@@ -332,7 +332,7 @@ namespace WeltaNor
 		/// </summary>
 		public void AlterGPIO(byte setmask, byte clearmask) {
             // Only bytes 12 and 13 carry data; everything else is zero.
-            var pkt = new byte[17];
+            var pkt = new byte[_packetsize];
             pkt[1] = 0x08;
             pkt[2] = 0; // getslide
             pkt[3] = 0;
@@ -362,7 +362,7 @@ namespace WeltaNor
         }
 
         internal byte[] ReadAll() {
-            var pkt = new byte[17];
+            var pkt = new byte[_packetsize];
             pkt[1] = 0x80;
             // Request and reply share the lock so a sampler tick cannot take this reply; the reply
             // lands in the same buffer, with pin levels in byte 11.
@@ -377,7 +377,7 @@ namespace WeltaNor
 			var s = profile.Name;
 			s = s.Substring(0, s.Length > 16 ? 16 : s.Length);
 
-            var pkt = new byte[17];
+            var pkt = new byte[_packetsize];
             pkt[5]  = profile.GpioDirMask;
             pkt[6]  = profile.GpioAltMask;
             pkt[7]  = profile.GpioDefMask;
@@ -715,7 +715,7 @@ namespace WeltaNor
 			/// </summary>
 			public BinaryStream Read(int length) {
 				var s = new BinaryStream(length);
-				var pkt = new byte[17];
+				var pkt = new byte[_ppu._packetsize];
 
 				// Held for the whole read so sampler ticks cannot interleave their packets.
 				lock(_ppu._sync) {
@@ -740,7 +740,7 @@ namespace WeltaNor
 			public void Write(System.IO.Stream s) {
 				// Rewound first so the whole stream is written from address 0.
 				s.Seek(0, SeekOrigin.Begin);
-				var pkt = new byte[17];
+				var pkt = new byte[_ppu._packetsize];
 				byte b;
 				lock(_ppu._sync) {
 					for(int i=0; i < s.Length; i++) {

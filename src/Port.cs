@@ -211,8 +211,8 @@ namespace WeltaNor
                 {
                     // Only the low byte of the pin value is kept; a pin whose low byte is zero
                     // adds nothing to _mask.
-                    this._bits[i] = (byte)(int)pins[i];
-                    this._mask |= (byte)(int)pins[i];
+                    this._bits[i] = (byte)pins[i];
+                    this._mask |= (byte)pins[i];
                 }
                 // The device event holds a reference to this bus, so it is not collected while the
                 // device lives. Call Dispose to unsubscribe.

@@ -243,7 +243,7 @@ namespace WeltaNor
             // Throws while pushed snapshots exist, so a reload or import fails between PushCurrent
             // and PopCurrent.
             _profiles.Clear();
-            for(int n=0, offset=0; n < 8; n++, offset += Profile.dataSize) // profile count is 8 - hard coded to maintain compatibility
+            for(int n=0; n < 8; n++) // profile count is 8 - hard coded to maintain compatibility
             {
                 _profiles.Add( new Profile(this, n, s) );
             }
@@ -474,7 +474,7 @@ namespace WeltaNor
                 GpioOptMask = 0; // HW flow control and invert TX/RX off;
                 // Round-trips 38400 through the divisor, so the default equals the value that
                 // survives a save and load.
-                Baudrate = Device.BaudrateFromDivisor(Device.DivisorFromBaudrate(38400));
+                Baudrate = Device.BaudrateFromDivisor(Device.DivisorFromBaudrate(Device.DefaultBaudrate));
                 InvertUartLogic = false;
                 HwFlowControl = false;
             }
@@ -506,8 +506,7 @@ namespace WeltaNor
                 // The CRC covers the 22 bytes just written (name, masks, divisor) and is appended
                 // after them.
                 crc.Consume(s, -22L, 22L);
-                short temp = (short)crc.Consume(22);
-                Device.EEPROM.BinaryStream.WriteInt16(temp, s);
+                Device.EEPROM.BinaryStream.WriteInt16((int)crc.Consume(22), s);
             }
 
             internal string HexData

@@ -199,9 +199,7 @@ namespace WeltaNor {
             int pkt = 0;
             int j = 0;
             for(var i=0;i < hex.Length;i+=2) {
-                char c = hex[i];
-
-                pkt  = (int.Parse(c.ToString(), System.Globalization.NumberStyles.AllowHexSpecifier) << 4);
+                pkt  = (int.Parse(hex[i].ToString(), System.Globalization.NumberStyles.AllowHexSpecifier) << 4);
                 pkt |= int.Parse(hex[i+1].ToString(), System.Globalization.NumberStyles.AllowHexSpecifier);
 
 		        bytes[j] = (byte)pkt;

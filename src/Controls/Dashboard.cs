@@ -458,8 +458,6 @@ namespace WeltaNor.Controls
             Util.CRC rcrc = new Util.CRC(0);
             Util.CRC scrc = new Util.CRC(0);
 
-            DateTime t0 = DateTime.Now;
-
             SetStatusText(string.Format("Testing @ {0:### ###} baud...", baudrate));
             // The block count grows with the baud rate, so every rate takes about the same time.
             // For example, 9600 baud gives 4 blocks and 115200 baud gives 48. n is at least 4 for
@@ -471,8 +469,6 @@ namespace WeltaNor.Controls
                 r.NextBytes(stim);
                 serial_port.Write(stim, 0, 2048);
                 uint scrcval = scrc.Consume(stim);
-
-                int timeout_count = 0;
 
                 int timeout_count_100ms = 0;
                 // This throws once the wait count reaches 10000, after at least 10000 sleeps of 1
@@ -486,7 +482,6 @@ namespace WeltaNor.Controls
                     {
                         throw new TimeoutException("Timeout while waiting for input buffer to fill");
                     }
-                    timeout_count++;
                     timeout_count_100ms++;
                 }
                 serial_port.Read(resp, 0, 2048);
@@ -511,9 +506,6 @@ namespace WeltaNor.Controls
             }
             else
             {
-                double dt = (DateTime.Now - t0).TotalSeconds;
-                
-                double bps = n * 8 * 2048 / dt;
                 SetStatusText(string.Format("Test succeeded @ {0:### ###} baud", baudrate));
                 Console.Beep(1200, 150);
                 Console.Beep(1500, 300);

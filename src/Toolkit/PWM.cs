@@ -148,11 +148,9 @@
 			public bool IsRunning 
 			{
 	            get {
-	                bool rc;
 	                lock(_sync) {
-	                    rc = _running;
+	                    return _running;
 	                }
-	                return rc;
 	            }
 		   }
 

@@ -214,7 +214,7 @@ namespace WeltaNor.Toolkit {
 					Time = DateTime.Now;
 					// Ticks are 100 ns, so dividing by 10^7 gives seconds since the move was
 					// scheduled.
-					Duration = ((double)(Time.Ticks - _startticks)) / 10000000.0;
+					Duration = (Time.Ticks - _startticks) / 10000000.0;
 				}
 			}
 			#endregion
@@ -264,7 +264,7 @@ namespace WeltaNor.Toolkit {
 			#endregion
 
 			public Channel( Device.Pin pin ) : this(pin, false ) {}
-			public Channel( Device.Pin pin, bool inverted ) : this( pin, inverted, -45f,45f ) {}
+			public Channel( Device.Pin pin, bool inverted ) : this( pin, inverted, Config.MinAngle, Config.MaxAngle ) {}
 			/// <summary>
 			/// The maximum is stored first, so MinAngle is checked against the one given.
 			/// </summary>
@@ -344,7 +344,7 @@ namespace WeltaNor.Toolkit {
 				KillArrivalTimer();
 				// For example, a 30 degree move at 60 degrees per second gives 500 ms. A period of
 				// -1 makes the timer fire once.
-				double ms = ((double)1000.0)*(Math.Abs(toangle-fromangle))/Speed;
+				double ms = 1000.0*(Math.Abs(toangle-fromangle))/Speed;
 				_arrival_timer = new System.Threading.Timer( _arrival_due, new ArrivalEventArgs( fromangle, toangle ), (int)ms, -1 );
 			}
 			/// <summary>

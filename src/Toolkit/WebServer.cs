@@ -77,7 +77,7 @@ namespace WeltaNor.Toolkit
             {
                 throw new PPException("An enumerator type must be supplied");
             }
-            String name = ((Type)enumtype).Name;
+            String name = enumtype.Name;
             if (!enumtype.IsEnum)
             {
                 throw new PPException("Type '{0}' is not an enumerator type", name);

@@ -77,13 +77,13 @@ namespace WeltaNor.Toolkit {
           OnPad?.Invoke(this, new PadEventArgs(now, pad.Clone()));
 
         // 22 DigitalButtons
-        if (back_button.Consume((pkt[22] & (byte)(0x20)) != 0))
+        if (back_button.Consume((pkt[22] & 0x20) != 0))
           OnDigitalButtonBack?.Invoke(this, new DigitalButtonEventArgs(now, back_button.Clone()));
-        if (start_button.Consume((pkt[22] & (byte)(0x10)) != 0))
+        if (start_button.Consume((pkt[22] & 0x10) != 0))
           OnDigitalButtonStart?.Invoke(this, new DigitalButtonEventArgs(now, start_button.Clone()));
-        if (ltb_button.Consume((pkt[22] & (byte)(0x40)) != 0))
+        if (ltb_button.Consume((pkt[22] & 0x40) != 0))
           OnDigitalButtonLeftThumb?.Invoke(this, new DigitalButtonEventArgs(now, ltb_button.Clone()));
-        if (rtb_button.Consume((pkt[22] & (byte)(0x80)) != 0))
+        if (rtb_button.Consume((pkt[22] & 0x80) != 0))
           OnDigitalButtonRightThumb?.Invoke(this, new DigitalButtonEventArgs(now, rtb_button.Clone()));
 
         // 24

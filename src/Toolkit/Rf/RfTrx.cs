@@ -18,7 +18,7 @@ namespace WeltaNor.Toolkit.Rf
 
     public RfTrx(double Trf, int Sf)
     {
-      TsCount = (int)Math.Round(Trf * (double)Sf, 0);
+      TsCount = (int)Math.Round(Trf * Sf, 0);
       symbols = new Dictionary<char, string>();
       // The port is static, so only one transmitter may exist until the current one is disposed.
       // A refused one must not close and clear that port when it is finalized.
