@@ -475,8 +475,6 @@ namespace WeltaNor
                 // Round-trips 38400 through the divisor, so the default equals the value that
                 // survives a save and load.
                 Baudrate = Device.BaudrateFromDivisor(Device.DivisorFromBaudrate(Device.DefaultBaudrate));
-                InvertUartLogic = false;
-                HwFlowControl = false;
             }
 
             internal void Apply()
@@ -539,9 +537,6 @@ namespace WeltaNor
                 GpioAltMask = (byte)s.ReadByte();
                 GpioDefMask = (byte)s.ReadByte();
                 GpioOptMask = (byte)s.ReadByte();
-                // Bit 0 of the option mask is hardware flow control, bit 1 is inverted UART logic.
-                HwFlowControl = ((GpioOptMask & 1) != 0);
-                InvertUartLogic = ((GpioOptMask &2) != 0);
                 Baudrate = Device.BaudrateFromDivisor(Device.EEPROM.BinaryStream.ReadInt16(s));
 
                 // calculate CRC
@@ -611,7 +606,8 @@ namespace WeltaNor
             public byte GpioDefMask { get; set; }
             public byte GpioOptMask { get; set; }
             public int Baudrate { get; set; }
-            // Both flags live in the option mask, so they are saved with it.
+            // Both flags live in the option mask (bit 0 hardware flow control, bit 1 inverted UART
+            // logic), so they are saved and loaded with it.
             public bool InvertUartLogic {
                 get { return (GpioOptMask & 2) != 0; }
                 set { GpioOptMask = (byte)(value ? GpioOptMask | 2 : GpioOptMask & ~2); }
