@@ -9,7 +9,7 @@ namespace WeltaNor.Stubs
     public sealed class Board : UsbDevice
     {
         private byte _dir = 0xff, _alt, _def, _opt, _divh, _divl;
-        private byte _latch, _inputs;
+        private byte _latch, _inputs, _held;
         private readonly byte[] _eeprom = new byte[256];
         private readonly byte[] _reply = new byte[17];
         private readonly string _eepromfile;
@@ -39,11 +39,12 @@ namespace WeltaNor.Stubs
         }
 
         /// <summary>
-        /// An output pin reads its latch, an input pin the level driven on it.
+        /// An output pin reads its latch, or low while a device holds its line low (the lines are
+        /// wired-AND); an input pin reads the level driven on it.
         /// </summary>
         public byte Levels
         {
-            get { lock (this) return (byte)((_latch & ~_dir) | (_inputs & _dir)); }
+            get { lock (this) return (byte)((_latch & ~_dir & ~_held) | (_inputs & _dir)); }
         }
 
         /// <summary>
@@ -70,6 +71,14 @@ namespace WeltaNor.Stubs
         public void Drive(int pin, bool level)
         {
             lock (this) Drive((byte)(level ? _inputs | (1 << pin) : _inputs & ~(1 << pin)));
+        }
+
+        /// <summary>
+        /// A device on the bench holds the pin's line low, or lets it go.
+        /// </summary>
+        public void Hold(int pin, bool low)
+        {
+            lock (this) _held = (byte)(low ? _held | (1 << pin) : _held & ~(1 << pin));
         }
 
         /// <summary>

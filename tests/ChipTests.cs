@@ -71,13 +71,24 @@ namespace WeltaNor.Tests
                 }
             }, () =>
             {
-                // Nothing on the bench answers I2C, so the address goes unacknowledged.
+                // With no device on the bus, the address goes unacknowledged.
                 Assert.False(i2c.Write(new byte[] { 0x10, 0x20 }));
                 Assert.Equal(new[] { "S", "a0", "N", "P" }, tokens);
                 Assert.Equal(0xc0, Bed.Board.Levels & 0xc0);
                 tokens.Clear();
                 Assert.False(i2c.WriteRead(new byte[] { 0x10 }, new byte[1]));
                 Assert.Equal(new[] { "S", "a0", "N", "P" }, tokens);
+                using (new I2cChip(Bed.Board, 6, 7, 0x50))
+                {
+                    Assert.True(i2c.Write(new byte[] { 0x10, 0x20, 0x30 }));
+                    tokens.Clear();
+                    var read = new byte[2];
+                    Assert.True(i2c.WriteRead(new byte[] { 0x10 }, read));
+                    Assert.Equal(new byte[] { 0x20, 0x30 }, read);
+                    // The master acknowledges the first byte read and not the last.
+                    Assert.Equal(new[] { "S", "a0", "A", "10", "A", "S", "a1", "A", "20", "A", "30", "N", "P" }, tokens);
+                    Assert.Equal(0xc0, Bed.Board.Levels & 0xc0);
+                }
             });
             // The I2C's pins stay claimed; a new Device has none.
             Bed.Device.Dispose();
