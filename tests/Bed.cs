@@ -21,6 +21,9 @@ namespace WeltaNor.Tests
         static Bed()
         {
             Environment.SetEnvironmentVariable("WELTANOR_EEPROM", Path.Combine(Path.GetTempPath(), "weltanor-tests", Guid.NewGuid() + ".bin"));
+            // Mono's file dialog falls back to the desktop folder when the folder it remembers is
+            // gone, and without one it opens a message box that the dialog tests do not expect.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
         }
 
         public static Board Board { get { return Bench.Board; } }
