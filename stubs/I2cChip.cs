@@ -11,7 +11,7 @@ namespace WeltaNor.Stubs
         private enum State { Idle, Address, Register, Write, Read }
 
         private readonly Board _board;
-        private readonly int _scl, _sda, _sdapin, _address;
+        private readonly int _scl, _sda, _address;
         private readonly byte[] _reg = new byte[256];
 
         private State _state;
@@ -23,11 +23,10 @@ namespace WeltaNor.Stubs
         {
             _board = board;
             _scl = 1 << scl;
-            _sda = 1 << sda;
-            _sdapin = sda;
+            _sda = sda;
             _address = address;
             _scl_level = (board.Levels & _scl) != 0;
-            _sda_level = (board.Levels & _sda) != 0;
+            _sda_level = (board.Levels & 1 << sda) != 0;
             board.OnOutputsChanged += OnPins;
         }
 
@@ -37,20 +36,20 @@ namespace WeltaNor.Stubs
         public void Dispose()
         {
             _board.OnOutputsChanged -= OnPins;
-            _board.Hold(_sdapin, false);
+            _board.Hold(_sda, false);
         }
 
         private void OnPins(byte levels)
         {
             lock (_board)
             {
-                bool scl = (levels & _scl) != 0, sda = (levels & _sda) != 0;
+                bool scl = (levels & _scl) != 0, sda = (levels & 1 << _sda) != 0;
                 if (scl && _scl_level && sda != _sda_level)
                 {
                     // SDA falls while SCL is high: START; it rises: STOP.
                     _state = sda ? State.Idle : State.Address;
                     _bits = _in = 0;
-                    _board.Hold(_sdapin, false);
+                    _board.Hold(_sda, false);
                 }
                 else if (scl && !_scl_level && _state != State.Idle)
                 {
@@ -68,7 +67,7 @@ namespace WeltaNor.Stubs
                             _out = _reg[_pointer++];
                     }
                     // While SCL is low: the ACK of a byte taken, or the next bit of a byte sent.
-                    _board.Hold(_sdapin, _bits == 8 ? _state != State.Read && Received((byte)_in)
+                    _board.Hold(_sda, _bits == 8 ? _state != State.Read && Received((byte)_in)
                         : _state == State.Read && (_out << _bits & 0x80) == 0);
                 }
                 _scl_level = scl;
